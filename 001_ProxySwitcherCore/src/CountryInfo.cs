@@ -6,8 +6,8 @@ public sealed record CountryInfo(
     string Code,
     string RussianName,
     string EnglishName,
-    double? Latitude,
-    double? Longitude)
+    double? Latitude = null,
+    double? Longitude = null)
 {
     /// <summary>
     /// Invariant lowercase, so "US" gives "Assets/Flags/us.png"; null Code throws.

@@ -35,7 +35,7 @@ internal sealed record GatewayLocalEnd(
         // Invariant culture keeps numbers stable across locales; a null ProxyId or SocketCode
         // prints "none", and HResult prints as eight hex digits, so -2147467259 becomes
         // 0x80004005.
-        return FormattableString.Invariant(
+        return string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"Gateway={GatewayId}; Local={LocalId}; Proxy={ProxyId?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "none"}; " +
             $"Stage={Stage}; Outcome={Outcome}; Cancellation={Cancellation}; " +
             $"ProxyStage={ProxyStage}; ExceptionKind={ExceptionKind}; HResult=0x{HResult:X8}; " +
