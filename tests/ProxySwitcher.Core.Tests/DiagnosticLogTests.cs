@@ -1,0 +1,46 @@
+using ProxySwitcher.Core;
+
+namespace ProxySwitcher.Core.Tests;
+
+public class DiagnosticLogTests
+{
+    [Fact]
+    public void RegisteredSecretsNeverReachTheLogOrTheState()
+    {
+        var directory = Path.Combine(Path.GetTempPath(), "ps-log-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            using (var log = new DiagnosticLog(directory))
+            {
+                log.RegisterSecret("");
+                log.RegisterSecret("hunter2");
+                log.RegisterSecret("user:hunter2");
+                log.Write("session.status", "Вход user:hunter2\nподделка");
+                log.Exception("session.fail", new IOException("пароль hunter2"));
+                log.CoreLine("broker", "auth hunter2");
+                log.WriteState(new { status = "hunter2 ok" });
+                Assert.True(log.IsAvailable);
+                Assert.Equal("x *** y", log.Redact("x hunter2 y"));
+                var text = File.ReadAllText(log.CurrentFilePath);
+                Assert.DoesNotContain("hunter2", text);
+                Assert.Equal(3, File.ReadAllLines(log.CurrentFilePath).Length);
+                Assert.Contains("***", File.ReadAllText(log.StatePath));
+                Assert.DoesNotContain("hunter2", File.ReadAllText(log.StatePath));
+            }
+        }
+        finally { Directory.Delete(directory, true); }
+    }
+
+    [Fact]
+    public void AnUnwritableFolderMakesTheLogUnavailableWithoutThrowing()
+    {
+        var file = Path.GetTempFileName();
+        try
+        {
+            using var log = new DiagnosticLog(Path.Combine(file, "diagnostics"));
+            log.Write("application.start", "нет папки");
+            Assert.False(log.IsAvailable);
+        }
+        finally { File.Delete(file); }
+    }
+}
