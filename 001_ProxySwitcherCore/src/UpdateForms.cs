@@ -14,9 +14,9 @@ public enum UpdateFailureCode
     Unknown
 }
 
-public enum UpdateStatus { NotConfigured, Idle, Checking, Current, Available, Downloading, Ready, Failed }
+public enum UpdateStatus { NotConfigured, Idle, Checking, Current, Available, Downloading, Ready, Installed, NeedsWindowsRestart, Failed }
 
-public enum UpdateStage { Idle, Manifest, Package, InstallerWrite, ReadyToRestart }
+public enum UpdateStage { Idle, Checking, Manifest, Downloading, Package, Verifying, InstallerWrite, ReadyToRestart }
 
 /// <summary>Immutable presentation value for one atomic update transition.</summary>
 public sealed record UpdateObservation(UpdateStatus Status, string Message, Version? AvailableVersion = null)
