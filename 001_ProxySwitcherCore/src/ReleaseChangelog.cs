@@ -220,9 +220,9 @@ public static class ReleaseChangelog
             .Select(kvp => new ReleaseChangelogDisplayEntry(
                 kvp.Value.Version,
                 kvp.Value.Subtitle,
-                IsInstalled: kvp.Key == installedNorm
+                IsInstalledVersion: kvp.Key == installedNorm
                               || (!directMatchExists && Version.TryParse(kvp.Value.Version, out var pinEnd) && NormalizeThreePart(pinEnd) == installedNorm),
-                IsNewAvailable: hasNewerOffer && kvp.Key == availableNorm,
+                IsAvailableUpdate: hasNewerOffer && kvp.Key == availableNorm,
                 kvp.Value.Sections))
             .ToArray();
     }
