@@ -1,4 +1,5 @@
 using ProxySwitcher.Core;
+using System.IO;
 using System.Windows;
 
 namespace ProxySwitcher;
@@ -39,9 +40,9 @@ public partial class App : Application
                 var directory = Path.GetFullPath(e.Args[1]);
                 Diagnostics = new DiagnosticLog(Path.Combine(directory, "diagnostics"));
                 RegisterExceptionLogging();
-                if (layoutCheck) MainWindow.RunLayoutCheck(directory);
-                else if (lifecycleCheck) await MainWindow.RunLifecycleCheckAsync(directory);
-                else await MainWindow.RunFeaturesCheckAsync(directory);
+                if (layoutCheck) ProxySwitcher.MainWindow.RunLayoutCheck(directory);
+                else if (lifecycleCheck) await ProxySwitcher.MainWindow.RunLifecycleCheckAsync(directory);
+                else await ProxySwitcher.MainWindow.RunFeaturesCheckAsync(directory);
                 Shutdown(0);
             }
             catch (Exception exception)

@@ -320,6 +320,7 @@ public partial class MainWindow : Window
         }
         Close();
     }
+    private void OnExitFromTray(object sender, RoutedEventArgs e) => RequestExitFromTray();
     private void OnAlwaysTrayChanged(object sender, RoutedEventArgs e)
     {
         // _loadingTheme marks changes made by code, so reverting or syncing the checkbox does not

@@ -34,12 +34,12 @@ public partial class MainWindow : Window
             {
                 throw new InvalidOperationException("IP выхода не сброшен при запуске.");
             }
-            window.ShowExitIp(new(ProxyExitIpStatus.Checking));
+            window.ShowExitIp(new(ProxyExitIpStatus.Detecting));
             if (!window.ExitIpText.Text.Contains("определяем…"))
             {
                 throw new InvalidOperationException("Отсутствует ожидание IP выхода.");
             }
-            window.ShowExitIp(new(ProxyExitIpStatus.Available, "8.8.4.4"));
+            window.ShowExitIp(new(ProxyExitIpStatus.Detected, "8.8.4.4"));
             if (window.ExitIpText.Text != "Ваш новый IP: 8.8.4.4")
             {
                 throw new InvalidOperationException("IP выхода не показан.");
@@ -71,7 +71,7 @@ public partial class MainWindow : Window
             {
                 encoder.Save(stream);
             }
-            window.ShowExitIp(new(ProxyExitIpStatus.Unavailable));
+            window.ShowExitIp(new(ProxyExitIpStatus.Failed));
             if (window.ExitIpText.Text.Contains("8.8.4.4") ||
                 !window.ExitIpText.Text.Contains("не удалось определить"))
             {
@@ -86,7 +86,7 @@ public partial class MainWindow : Window
             {
                 throw new InvalidOperationException("Запоздалое UI-событие восстановило старый IP.");
             }
-            window.ShowExitIp(new(ProxyExitIpStatus.Available, "8.8.4.4"));
+            window.ShowExitIp(new(ProxyExitIpStatus.Detected, "8.8.4.4"));
             window.ApplyProfile(ProxyProfile.CreateDefault("Новый прокси"));
             if (window.ExitIpText.Text.Contains("8.8.4.4"))
             {

@@ -146,8 +146,8 @@ public partial class MainWindow
                 StatusText.Text = "Домены и приложения ChatGPT + Codex уже есть в редактируемом наборе.";
                 return false;
             }
-            DomainsInput.Text = AppendLines(DomainsInput.Text, missingDomains);
-            ApplicationsInput.Text = AppendLines(ApplicationsInput.Text, missingApplications);
+            DomainsInput.Text = AppendUnique(DomainsInput.Text, missingDomains);
+            ApplicationsInput.Text = AppendUnique(ApplicationsInput.Text, missingApplications);
             return true;
         }
         catch (ArgumentException)
@@ -191,7 +191,7 @@ public partial class MainWindow
         foreach (var entry in _processLibraryCards.Values)
             entry.Card.Visibility = tokens.All(token => entry.SearchText.Contains(token, StringComparison.OrdinalIgnoreCase)) ? Visibility.Visible : Visibility.Collapsed;
         foreach (var group in _processLibraryGroups)
-            group.Panel.Visibility = group.Cards.All(x => x.Visibility == Visibility.Collapsed) ? Visibility.Collapsed : Visibility.Visible;
+            group.Container.Visibility = group.Cards.All(x => x.Visibility == Visibility.Collapsed) ? Visibility.Collapsed : Visibility.Visible;
         LibraryEmptyText.Visibility = cards.All(x => x.Card.Visibility == Visibility.Collapsed) && TelegramLibraryCard.Visibility == Visibility.Collapsed && _processLibraryCards.Values.All(x => x.Card.Visibility == Visibility.Collapsed) ? Visibility.Visible : Visibility.Collapsed;
     }
 

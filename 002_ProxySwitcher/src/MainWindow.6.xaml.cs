@@ -79,7 +79,7 @@ public partial class MainWindow : Window
                 window.YouTubeLibraryCard }.Any(x => !x.IsVisible) ||
             window.TelegramLibraryCard.IsVisible ||
             window._processLibraryCards.Values.Any(x => x.Card.Visibility != Visibility.Collapsed) ||
-            window._processLibraryGroups.Any(x => x.Panel.Visibility != Visibility.Collapsed) ||
+            window._processLibraryGroups.Any(x => x.Container.Visibility != Visibility.Collapsed) ||
             window.LibraryServiceHeader.Visibility != Visibility.Visible ||
             window.LibraryEmptyText.Visibility != Visibility.Collapsed)
             throw new InvalidOperationException("Поиск по видимому заголовку «Сервисы» не оставил только все четыре сервисные карточки.");

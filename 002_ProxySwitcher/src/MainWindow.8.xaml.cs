@@ -57,8 +57,8 @@ public partial class MainWindow : Window
             var protocol = ReadProtocol();
             // The two HTTP CONNECT entries differ only by TLS, so the checkbox follows them; other
             // protocols leave the box as the user set it.
-            if (protocol == ProxyProtocol.HttpConnectTls) ProxyTlsInput.IsChecked = true;
-            else if (protocol == ProxyProtocol.HttpConnect) ProxyTlsInput.IsChecked = false;
+            if (protocol == ProxyProtocol.Https) ProxyTlsInput.IsChecked = true;
+            else if (protocol == ProxyProtocol.Http) ProxyTlsInput.IsChecked = false;
             UpdateProtocolDescription(true);
         }
         finally { _loadingProtocol = false; }
@@ -76,11 +76,11 @@ public partial class MainWindow : Window
             var protocol = ReadProtocol();
             // Only the HTTP pair maps TLS to a separate protocol entry; for SOCKS the checkbox
             // stays an independent option.
-            if (protocol is ProxyProtocol.HttpConnect or ProxyProtocol.HttpConnectTls)
+            if (protocol is ProxyProtocol.Http or ProxyProtocol.Https)
             {
                 var target = ProxyTlsInput.IsChecked == true
-                    ? ProxyProtocol.HttpConnectTls
-                    : ProxyProtocol.HttpConnect;
+                    ? ProxyProtocol.Https
+                    : ProxyProtocol.Http;
                 ProtocolInput.SelectedItem = ProtocolInput.Items.Cast<ComboBoxItem>()
                     .Single(x => x.Tag?.ToString() == target.ToString());
             }
@@ -96,7 +96,7 @@ public partial class MainWindow : Window
     /// </summary>
     private void UpdateProtocolDescription(bool clearIncompatiblePassword)
     {
-        var socks4 = ReadProtocol() == ProxyProtocol.Socks4a;
+        var socks4 = ReadProtocol() == ProxyProtocol.Socks4;
         UsernameLabel.Text = socks4 ? "User ID SOCKS4 (необязательно)" : "Логин прокси (пусто — без авторизации)";
         PasswordLabel.IsEnabled = PasswordInput.IsEnabled = RememberPasswordInput.IsEnabled = !socks4;
         if (socks4 && clearIncompatiblePassword)
@@ -106,9 +106,9 @@ public partial class MainWindow : Window
         }
         ProtocolHelpText.Text = ReadProtocol() switch
         {
-            ProxyProtocol.HttpConnectTls => "HTTP CONNECT внутри TLS с проверкой сертификата. Сервер должен поддерживать HTTPS-прокси; автоматической смены протокола нет.",
-            ProxyProtocol.HttpConnect => "HTTP CONNECT без TLS: сервер и посредники видят логин, пароль и адреса целей. TLS внутри самих сайтов сохраняется.",
-            ProxyProtocol.Socks4a => "SOCKS4a: только User ID, без пароля; домены разрешает прокси. TLS можно включить, только если сервер его поддерживает.",
+            ProxyProtocol.Https => "HTTP CONNECT внутри TLS с проверкой сертификата. Сервер должен поддерживать HTTPS-прокси; автоматической смены протокола нет.",
+            ProxyProtocol.Http => "HTTP CONNECT без TLS: сервер и посредники видят логин, пароль и адреса целей. TLS внутри самих сайтов сохраняется.",
+            ProxyProtocol.Socks4 => "SOCKS4a: только User ID, без пароля; домены разрешает прокси. TLS можно включить, только если сервер его поддерживает.",
             _ => "SOCKS5 CONNECT: логин и пароль либо оба поля пустые. TLS можно включить, только если сервер его поддерживает. UDP не поддерживается."
         };
     }

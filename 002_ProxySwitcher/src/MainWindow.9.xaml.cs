@@ -111,7 +111,7 @@ public partial class MainWindow : Window
         InitializeCountryPicker();
         SizeChanged += (_, _) => UpdateHomeLayout();
         if (layoutCheck || isolatedStop is not null)
-            ApplyTheme(startAnimation: false);
+            ApplyTheme(false);
         else
             InitializeTheme();
         Title = "ProxySwitcher " + typeof(App).Assembly.GetName().Version?.ToString(3);

@@ -254,7 +254,7 @@ public partial class MainWindow {
                 await _updates.CheckAsync().ConfigureAwait(true);
             }
         };
-        _installUpdateButton.Click += OnInstallUpdate;
+        _installUpdateButton.Click += InstallUpdate_Click;
         actions.Children.Add(_checkUpdateButton);
         actions.Children.Add(_installUpdateButton);
         section.Children.Add(actions);

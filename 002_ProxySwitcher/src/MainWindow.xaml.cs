@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private bool _proxyAllPc;
     private bool _loadingRoutingMode;
     private readonly Dictionary<string, ProcessLibraryCard> _processLibraryCards = new(StringComparer.Ordinal);
-    private readonly List<(string Category, StackPanel Group, List<Border> Cards)> _processLibraryGroups = [];
+    private readonly List<(string Title, StackPanel Container, List<Border> Cards)> _processLibraryGroups = [];
     private bool _alwaysMinimizeToTray;
     private bool _explicitExit;
     private bool _closeChoicePending;
