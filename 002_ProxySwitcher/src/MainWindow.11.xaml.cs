@@ -13,6 +13,7 @@ public partial class MainWindow : Window
 
     protected override async void OnClosing(CancelEventArgs e)
     {
+        base.OnClosing(e);
         // Any close while _allowClose or _layoutCheck is set passes straight through; every other
         // close is cancelled here and re-issued later from the dispatcher.
         if (_allowClose || _layoutCheck) return;
@@ -75,7 +76,7 @@ public partial class MainWindow : Window
             // The awaited download can take a while, so eligibility and the observed version are
             // checked again afterwards.
             if (package is null || !CanInstallUpdate()) return;
-            if (_updates.Observation.Status != UpdateStatus.Available || _updates.Observation.AvailableVersion != version)
+            if (_updates.Observation.Status != UpdateStatus.Ready || _updates.Observation.AvailableVersion != version)
             {
                 _updateNotice = "Состояние обновлений изменилось. Проверьте новый выпуск перед установкой.";
                 return;
@@ -83,7 +84,7 @@ public partial class MainWindow : Window
             if (!ConfirmLeaveProfile() || !CanInstallUpdate()) return;
             // The confirmation dialog may let the update state change, so the same check runs once
             // more before launching.
-            if (_updates.Observation.Status != UpdateStatus.Available || _updates.Observation.AvailableVersion != version)
+            if (_updates.Observation.Status != UpdateStatus.Ready || _updates.Observation.AvailableVersion != version)
             {
                 _updateNotice = "Состояние обновлений изменилось. Проверьте новый выпуск перед установкой.";
                 return;

@@ -138,6 +138,7 @@ public partial class MainWindow : Window
             ProfileInput.ItemsSource = collection.Profiles;
             ProfileInput.SelectedItem = profile;
             SyncHomeProfiles(collection.Profiles, profile.Id);
+            _allRules = collection.RuleProfiles;
             ApplyProfile(profile);
             RefreshRuleList(collection, editingRules ?? profile.RulesProfileId);
             _loadingProfile = false;
@@ -388,7 +389,7 @@ public partial class MainWindow : Window
         {
             var draft = _profiles!.CreateDraft("Новый профиль");
             _profiles.SetActive(draft.Id);
-            LoadProfiles(draft.Id);
+            if (!LoadProfiles(draft.Id)) return;
             StatusText.Text = "Создан новый профиль. Укажите название, сервер и реквизиты; настройте правила.";
         }
         catch (Exception error)
@@ -411,7 +412,7 @@ public partial class MainWindow : Window
         try
         {
             _profiles!.Delete(_profile.Id);
-            LoadProfiles();
+            if (!LoadProfiles()) return;
             StatusText.Text = "Профиль и сохранённый пароль удалены. Если профилей больше не осталось, открыт пустой профиль для настройки.";
         }
         catch (Exception error)
@@ -441,7 +442,7 @@ public partial class MainWindow : Window
         {
             var imported = _profiles!.ImportFile(dialog.FileName);
             _profiles.SetActive(imported.Id);
-            LoadProfiles(imported.Id);
+            if (!LoadProfiles(imported.Id)) return;
             StatusText.Text = "Профиль импортирован. Введите логин и пароль; подключение не запускалось.";
         }
         catch (Exception error)

@@ -218,9 +218,12 @@ public partial class MainWindow : Window
         if (_busy || _stopping || _closing || _session?.IsRunning == true || !TryReadSettings(out var settings) || !HasCredentials())
             return;
         RegisterCredentialValues();
-        _session!.ConfigureProxy(ProxyEndpoint.Create(settings.ProxyHost, settings.ProxyPort, settings.ProxyProtocol, settings.ProxyUseTls));
         Diagnostics?.Write("ui.check", "Пользователь запустил проверку подключения.");
-        await RunActionAsync(token => _session.CheckAsync(UsernameInput.Text.Trim(), PasswordInput.Password, token));
+        await RunActionAsync(token =>
+        {
+            _session!.ConfigureProxy(ProxyEndpoint.Create(settings.ProxyHost, settings.ProxyPort, settings.ProxyProtocol, settings.ProxyUseTls));
+            return _session.CheckAsync(UsernameInput.Text.Trim(), PasswordInput.Password, token);
+        });
     }
 
     private async void OnConnect(object sender, RoutedEventArgs e)
@@ -241,8 +244,11 @@ public partial class MainWindow : Window
         }
         else
         {
-            _session!.ConfigureProxy(ProxyEndpoint.Create(settings.ProxyHost, settings.ProxyPort, settings.ProxyProtocol, settings.ProxyUseTls));
-            await RunActionAsync(token => _session.ConnectAsync(settings, UsernameInput.Text.Trim(), PasswordInput.Password, token));
+            await RunActionAsync(token =>
+            {
+                _session!.ConfigureProxy(ProxyEndpoint.Create(settings.ProxyHost, settings.ProxyPort, settings.ProxyProtocol, settings.ProxyUseTls));
+                return _session.ConnectAsync(settings, UsernameInput.Text.Trim(), PasswordInput.Password, token);
+            });
         }
     }
 

@@ -357,6 +357,7 @@ public partial class MainWindow {
         }
         _ = Dispatcher.BeginInvoke(new Action(() => {
             if (!_disposed) {
+                if (_updates is not null) _session?.ObserveUpdate(_updates.Observation);
                 RefreshUpdateControls();
             }
         }));

@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     private bool _loadingProfile;
     private bool _dirty;
     private Forms.NotifyIcon? _trayIcon;
-    private readonly DispatcherTimer _connectionTimer;
+    private readonly DispatcherTimer _connectionTimer = new() { Interval = TimeSpan.FromSeconds(1) };
     private readonly Queue<string> _history = new();
     private Func<MessageBoxResult>? _isolatedProfileConfirmation;
     private bool _syncingLibrary;
@@ -72,7 +72,7 @@ public partial class MainWindow : Window
     private Button? _checkUpdateButton;
     private Button? _installUpdateButton;
     private bool _updateAction;
-    private string _updateNotice = string.Empty;
+    private string? _updateNotice;
     private UpdateStatus? _lastLoggedUpdateStatus;
     private VerifiedUpdatePackage? _installingPackage;
     private readonly SessionController _session;
