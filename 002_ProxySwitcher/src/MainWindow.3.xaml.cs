@@ -425,7 +425,13 @@ public partial class MainWindow
     {
         // Overlapping lookups are dropped; the button stays disabled until the running one
         // finishes.
-        if (_geoInProgress || _closing || _disposed || _layoutCheck || _isolatedStop is not null) return;
+        if (_geoInProgress || _closing || _disposed) return;
+        // Layout and isolated check runs make no network request and say so instead.
+        if (_layoutCheck || _isolatedStop is not null)
+        {
+            ClientGeoText.Text = "Изолированная проверка: страна клиента не запрашивается.";
+            return;
+        }
         _geoInProgress = true;
         RefreshGeoButton.IsEnabled = false;
         ClientGeoText.Text = "Определяем страну клиента…";

@@ -135,9 +135,9 @@ public partial class MainWindow : Window
             !window.LibraryDraftText.Text.Contains("Связан с текущим прокси", StringComparison.Ordinal))
             throw new InvalidOperationException("Библиотека сохранила старую подпись после явной привязки набора.");
         window.DomainsInput.Text = "unsaved-library.example";
-        // The confirmation returns No to act as a refused switch. The picker must go back to the
-        // alternate set and the unsaved draft text must stay.
-        window._isolatedRulesConfirmation = () => MessageBoxResult.No;
+        // The confirmation returns Cancel, which ConfirmLeaveRules treats as a refused switch. The
+        // picker must go back to the alternate set and the unsaved draft text must stay.
+        window._isolatedRulesConfirmation = () => MessageBoxResult.Cancel;
         window.LibraryRuleProfileInput.SelectedItem = window._allRules.Single(x => x.Id == selected);
         if (window._rule?.Id != alternate.Id || ((RuleProfile)window.LibraryRuleProfileInput.SelectedItem).Id != alternate.Id ||
             window.DomainsInput.Text != "unsaved-library.example")

@@ -34,9 +34,11 @@ public partial class MainWindow : Window
             ["Slack"] = ["slack.exe"],
             ["Steam"] = ["steam.exe", "steamwebhelper.exe"]
         };
-        // Pins the preset table: exactly ten process presets whose executable lists match this map
-        // in order, so a reordered or renamed EXE fails here instead of in the card checks below.
-        if (ServicePresets.ProcessApplications.Count != 10 || expectedServiceGroups.Any(x => !x.Value.SequenceEqual(
+        // Pins the library's ten process presets: each is in the preset table exactly once and its
+        // executable list matches this map in order, so a reordered or renamed EXE fails here
+        // instead of in the card checks below. The table holds further presets the library does not
+        // show (BleachRebirthOfSouls), which are not counted.
+        if (ServicePresets.ProcessApplications.Count(x => expectedServiceGroups.ContainsKey(x.Id)) != 10 || expectedServiceGroups.Any(x => !x.Value.SequenceEqual(
                 ServicePresets.ProcessApplications.Single(y => y.Id == x.Key).Executables)))
         {
             throw new InvalidOperationException("Состав десяти процессных пресетов не соответствует явным именам EXE.");

@@ -109,6 +109,8 @@ public partial class MainWindow : Window
         InitializeComponent();
         InitializeUpdates();
         InitializeCountryPicker();
+        // The exit IP reads "not determined" from the start, also in windows that load no profile.
+        RefreshExitIp();
         SizeChanged += (_, _) => UpdateHomeLayout();
         if (layoutCheck || isolatedStop is not null)
             ApplyTheme(false);

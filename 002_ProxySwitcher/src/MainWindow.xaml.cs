@@ -59,7 +59,9 @@ public partial class MainWindow : Window
     private bool _loadingProtocol;
     private RuleProfile? _rule;
     private bool _rulesDirty;
-    private IReadOnlyList<RuleProfile>? _allRules;
+    // Empty until a store is loaded, so windows opened without one (layout and isolated checks)
+    // can show the dashboard and the library.
+    private IReadOnlyList<RuleProfile>? _allRules = [];
     private Func<MessageBoxResult>? _isolatedRulesConfirmation;
     private bool _changingNavigation;
     private bool _telegramEnabled;
