@@ -163,6 +163,93 @@ public partial class MainWindow : Window
             processLibrary = processCards, youtubeWorkspaceAndAddonRemove = youtube,
             unsavedChangesProtectProfileChange = true };
     }
+    /// <summary>
+    /// Self-check for the YouTube card against a throwaway store under the given directory: the
+    /// card follows the set picked in the library, completes a partial set only in its draft,
+    /// saves only on the explicit button, and goes back to "not added" once the domains are
+    /// removed by hand. Throws on the first failed condition.
+    /// </summary>
+    private static async Task<object> RunYouTubeLibraryChecksAsync(string directory)
+    {
+        // A fresh GUID-named folder keeps this run's store apart from the library check's own
+        // store, which lives in the same directory.
+        var store = new ProfileStore(Path.Combine(directory, "youtube-library-" + Guid.NewGuid().ToString("N")));
+        var selected = store.Load().RuleProfiles.Single();
+        // The bound set starts with one of the eight YouTube domains next to a user domain; the
+        // second set holds none and must never change.
+        store.SaveRules(new RuleProfile
+        {
+            Id = selected.Id,
+            Name = selected.Name,
+            Settings = new AppSettings { TelegramEnabled = false, Domains = ["keep.example", "youtube.com"] }
+        });
+        var other = store.SaveRules(new RuleProfile
+        {
+            Name = "Набор без YouTube",
+            Settings = new AppSettings { TelegramEnabled = false, Domains = ["other.example"] }
+        });
+        var storePath = Path.Combine(store.DirectoryPath, "profiles.json");
+        // Card clicks only edit the draft, so the file must stay byte-identical until Save.
+        var storeBefore = File.ReadAllBytes(storePath);
+        var window = new MainWindow(false, () => Task.CompletedTask) { _profiles = store };
+        if (!window.LoadProfiles()) throw new InvalidOperationException("Карточка YouTube не загрузила тестовый набор.");
+        window.Show();
+        window.LibraryNav.IsChecked = true;
+        window.UpdateLayout();
+        var total = DomainRules.YouTube.Count;
+        if (window.YouTubeLibraryStatus.Text != $"Частично · 1/{total}" ||
+            window.YouTubeLibraryButton.Content as string != "Дополнить" ||
+            !window.YouTubeLibraryButton.IsEnabled || window._rulesDirty)
+            throw new InvalidOperationException("Карточка YouTube не показала частично добавленный набор.");
+        // The set picked in the library is the card's workspace: picking the other set shows its
+        // own state, and picking the bound set again brings the partial state back.
+        window.LibraryRuleProfileInput.SelectedItem = window._allRules.Single(x => x.Id == other.Id);
+        if (window._rule?.Id != other.Id || window.YouTubeLibraryStatus.Text != "Не добавлено" ||
+            window.YouTubeLibraryButton.Content as string != "Добавить")
+            throw new InvalidOperationException("Карточка YouTube не переключилась на выбранный в библиотеке набор.");
+        window.LibraryRuleProfileInput.SelectedItem = window._allRules.Single(x => x.Id == selected.Id);
+        if (window._rule?.Id != selected.Id || window.YouTubeLibraryStatus.Text != $"Частично · 1/{total}")
+            throw new InvalidOperationException("Возврат к связанному набору потерял состояние карточки YouTube.");
+        window.YouTubeLibraryButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var draft = DomainRules.NormalizeAll(window.DomainsInput.Text.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries));
+        // Only the seven missing domains are appended: youtube.com stays once and the user's
+        // domain stays.
+        if (!window._rulesDirty || window.YouTubeLibraryStatus.Text != "Добавлено" ||
+            window.YouTubeLibraryButton.IsEnabled || draft.Count != total + 1 ||
+            !DomainRules.YouTube.Append("keep.example").ToHashSet(StringComparer.Ordinal).SetEquals(draft) ||
+            window._session is not null || !storeBefore.SequenceEqual(File.ReadAllBytes(storePath)))
+            throw new InvalidOperationException("Карточка YouTube не дополнила только черновик или продублировала домены.");
+        var completed = window.DomainsInput.Text;
+        window.YouTubeLibraryButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        if (window.DomainsInput.Text != completed || !storeBefore.SequenceEqual(File.ReadAllBytes(storePath)))
+            throw new InvalidOperationException("Повторное нажатие YouTube изменило черновик или store.");
+        window.LibrarySaveButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        var saved = store.Load();
+        if (window._rulesDirty ||
+            !DomainRules.YouTube.Append("keep.example").ToHashSet(StringComparer.Ordinal)
+                .SetEquals(saved.RuleProfiles.Single(x => x.Id == selected.Id).Settings.Domains) ||
+            saved.RuleProfiles.Single(x => x.Id == other.Id).Settings.Domains.Single() != "other.example")
+            throw new InvalidOperationException("Сохранение YouTube потеряло домены или изменило другой набор.");
+        // Removing the added domains by hand returns the card to "not added"; the removal is a
+        // draft until the explicit save.
+        window.DomainsInput.Text = "keep.example";
+        if (!window._rulesDirty || window.YouTubeLibraryStatus.Text != "Не добавлено" ||
+            window.YouTubeLibraryButton.Content as string != "Добавить" || !window.YouTubeLibraryButton.IsEnabled ||
+            store.Load().RuleProfiles.Single(x => x.Id == selected.Id).Settings.Domains.Count != total + 1)
+            throw new InvalidOperationException("Удаление доменов YouTube не отразилось в карточке или записалось без сохранения.");
+        window.LibrarySaveButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        if (window._rulesDirty ||
+            store.Load().RuleProfiles.Single(x => x.Id == selected.Id).Settings.Domains.Single() != "keep.example" ||
+            !window.LoadProfiles() || window.YouTubeLibraryStatus.Text != "Не добавлено")
+            throw new InvalidOperationException("Удаление доменов YouTube не сохранилось.");
+        var closed = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Close();
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(5));
+        return new { partialSetShown = true, workspaceFollowsLibraryPicker = true, addsMissingOnly = true,
+            draftOnlyUntilSave = true, repeatClickIsNoOp = true, explicitSaveKeepsOtherSet = true,
+            manualRemovalShownAsNotAdded = true, removalSaved = true };
+    }
     private static async Task<object> RunThemeFeatureChecksAsync(string directory)
     {
         var store = new UiPreferencesStore(directory);

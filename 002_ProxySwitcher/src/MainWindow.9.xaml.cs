@@ -463,6 +463,79 @@ public partial class MainWindow : Window
         File.WriteAllText(Path.Combine(directory, "lifecycle-results.json"), JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
     }
 
+    /// <summary>
+    /// Opens the window in its layout-check form and lays out each page at the normal and the
+    /// minimum window size, rendering each to layout-{page}-{size}.png and writing
+    /// layout-results.json. A page whose content is wider than its viewport throws.
+    /// </summary>
+    internal static void RunLayoutCheck(string directory)
+    {
+        Directory.CreateDirectory(directory);
+        List<object> results = [];
+        var window = new MainWindow(layoutCheck: true);
+        window.Show();
+        // Fills the dashboard, routing-mode, exit-IP and update texts as a running window shows
+        // them; a layout-check window loads no profile and writes nothing.
+        window.RefreshControls();
+        foreach (var (width, height, size) in new[] { (1120d, 700d, "normal"), (800d, 550d, "minimum") })
+        {
+            window.Width = width;
+            window.Height = height;
+            foreach (var (button, page) in window.NavigationPages)
+            {
+                button!.IsChecked = true;
+                window.UpdateLayout();
+                var image = $"layout-{page.Name}-{size}.png";
+                RenderFeatureImage(window, directory, image);
+                // Pages wrap to the window width and scroll only vertically; 1 px covers rounding.
+                if (page.Content is ScrollViewer scroll && scroll.ExtentWidth > scroll.ViewportWidth + 1)
+                    throw new InvalidOperationException($"Страница «{page.Header}» не помещается по ширине в окне {width}×{height}.");
+                results.Add(new { page = page.Name, size, width = window.ActualWidth, height = window.ActualHeight, image });
+            }
+        }
+        window.Close();
+        File.WriteAllText(Path.Combine(directory, "layout-results.json"), JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
+    }
+
+    /// <summary>
+    /// Runs every feature check in turn, each on its own throwaway store or on the directory, and
+    /// writes their results to features-results.json. The first failing check throws.
+    /// </summary>
+    internal static async Task RunFeaturesCheckAsync(string directory)
+    {
+        Directory.CreateDirectory(directory);
+        // Each store-based check gets a fresh GUID-named store whose profile names a server, so
+        // its saves and connects pass validation and no check sees another's profiles.
+        ProfileStore CreateStore(string name)
+        {
+            var store = new ProfileStore(Path.Combine(directory, name + "-profiles-" + Guid.NewGuid().ToString("N")));
+            var profile = store.Load().Profiles.Single();
+            profile.Host = "proxy.example";
+            store.Save(profile);
+            return store;
+        }
+        // RunProcessLibraryChecksAsync and RunYouTubeLibraryChecksAsync run inside
+        // RunLibraryFeatureChecksAsync, whose result carries theirs.
+        var results = new Dictionary<string, object>
+        {
+            ["telegramEditor"] = await RunTelegramEditorChecksAsync(CreateStore("telegram"), directory),
+            ["connectionNavigation"] = await RunConnectionNavigationChecksAsync(CreateStore("navigation")),
+            ["updates"] = await RunUpdateFeatureChecksAsync(directory),
+            ["wholePc"] = await RunAllPcFeatureChecksAsync(directory),
+            ["chatGptCodex"] = await RunChatGptCodexProcessChecksAsync(directory),
+            ["closeChoice"] = await RunCloseChoiceChecksAsync(CreateStore("close"), directory),
+            ["exitIp"] = await RunExitIpFeatureChecksAsync(directory),
+            ["firstRun"] = await RunFirstRunProfileChecksAsync(directory),
+            ["library"] = await RunLibraryFeatureChecksAsync(CreateStore("library")),
+            ["theme"] = await RunThemeFeatureChecksAsync(directory),
+            ["connectionFilters"] = RunFilterFeatureChecks(),
+            ["quietActions"] = await RunQuietActionChecksAsync(CreateStore("quiet")),
+            ["homeProfile"] = await RunHomeProfileChecksAsync(directory),
+            ["isolatedRules"] = await RunIsolatedRulesSelfTestAsync(CreateStore("rules"))
+        };
+        File.WriteAllText(Path.Combine(directory, "features-results.json"), JsonSerializer.Serialize(results, new JsonSerializerOptions { WriteIndented = true }));
+    }
+
     static string ReadVisibleText(DependencyObject value)
     {
         string text = value is TextBlock block ? block.Text : "";
