@@ -38,7 +38,7 @@ public static class StartupUpdateFlow
                 QueuedUpdateKind.AlreadyCurrent or
                 QueuedUpdateKind.OlderOrSameQueue)
             {
-                return StartupUpdateDisposition.ContinueCurrent;
+                return StartupUpdateDisposition.NoUpdate;
             }
             // Any other kind that is not Ready is shown as a failure and left for the user to
             // decide.

@@ -34,7 +34,7 @@ public enum StartupUpdatePhase
 public enum StartupUpdateDisposition
 {
     /// <summary>Nothing newer is queued; the current release goes on.</summary>
-    ContinueCurrent,
+    NoUpdate,
     /// <summary>The update stopped before handoff and waits for the user's choice.</summary>
     HeldForUser,
     /// <summary>The new release took over; this process should exit.</summary>
@@ -62,4 +62,26 @@ public interface IStartupUpdateHost
     Task ArmStatusAsync(StartupUpdateAttempt attempt, CancellationToken token);
     Task HandoffAsync(CancellationToken token);
     void CloseForHandoff();
+}
+
+/// <summary>The user's choice after a startup update was held or failed.</summary>
+public enum StartupSurfaceChoice { Cancel, ContinueCurrent, Retry }
+
+/// <summary>
+/// The startup surface of a committed ZIP release: it shows itself, confirms the running release,
+/// runs the startup update and then either opens the main window or exits for the new release.
+/// </summary>
+public interface ICommittedStartupSurfaceHost : IStartupUpdateHost
+{
+    bool ExitRequested { get; }
+    /// <summary>Whether the current release may go on after a held update.</summary>
+    bool CanContinueCurrent { get; }
+    Task PresentAsync(CancellationToken token);
+    Task ConfirmCurrentReadyAsync(CancellationToken token);
+    Task CompleteCommittedAsync(CancellationToken token);
+    Task<StartupSurfaceChoice> ChooseRecoveryAsync(bool continueAllowed, bool retryAllowed, CancellationToken token);
+    void ShowMainWindow();
+    void ResumeCurrentServices();
+    void CloseSurface();
+    void ExitApplication();
 }

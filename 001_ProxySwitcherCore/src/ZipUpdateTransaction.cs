@@ -3,7 +3,7 @@ using System.Text.Json;
 
 namespace ProxySwitcher.Core;
 
-public sealed class ZipUpdateTransaction
+public class ZipUpdateTransaction
 {
     private readonly string root;
     private readonly UpdateConfiguration configuration;
