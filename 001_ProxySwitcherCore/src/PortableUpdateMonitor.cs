@@ -313,6 +313,13 @@ public sealed class PortableUpdateMonitor : IPortableUpdateMonitor
         }
     }
 
+    /// <summary>
+    /// A portable copy is updated through its queue (QueueAsync) and never by an installer, so
+    /// there is no installer to download.
+    /// </summary>
+    public Task<VerifiedUpdatePackage?> DownloadAsync(UpdatePackageCache cache, CancellationToken cancellationToken = default)
+        => Task.FromResult<VerifiedUpdatePackage?>(null);
+
     public Task<bool> QueueAsync(ZipUpdateTransaction transaction, CancellationToken cancellationToken)
         => QueueCoreAsync((offer, token, progress) =>
             client.QueueCoreAsync(offer, transaction.QueueAsync, token, progress), cancellationToken);
