@@ -349,7 +349,6 @@ public static class PortableBrokerProtocol
         if (text.Any(char.IsControl)) throw Invalid(); pos += n; return text;
     }
 }
-public sealed record BrokerDecodedStart(AppSettings Settings, int Port, string GatewayToken, string ApiToken, ulong RoutingGeneration = 0);
 public interface IEngineInstance : IAsyncDisposable
 {
     bool IsRunning { get; }
