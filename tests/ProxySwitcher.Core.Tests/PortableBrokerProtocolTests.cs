@@ -125,14 +125,25 @@ public class PortableBrokerProtocolTests
         Assert.Throws<PortableBrokerProtocolException>(() => RoutingInvalidationNotice.Decode(payload));
 
     [Fact]
-    public async Task MalformedFrameIsProtocolCorruption()
+    public async Task ReceiverDeliversFramesThenEndsMalformedChannelAsProtocolCorruption()
     {
         using var stream = new MemoryStream();
-        await PortableBrokerProtocol.WriteAsync(stream, PortableBrokerProtocol.Output, 0, "line\n"u8.ToArray(), default);
-        var frame = stream.ToArray();
-        // An event frame that claims a request id.
-        BinaryPrimitives.WriteUInt32LittleEndian(frame.AsSpan(12), 4);
-        await Assert.ThrowsAsync<PortableBrokerProtocolException>(() => PortableBrokerProtocol.ReadAsync(new MemoryStream(frame), default));
+        await PortableBrokerProtocol.WriteAsync(stream, PortableBrokerProtocol.Output, 0, "engine "u8.ToArray(), default);
+        await PortableBrokerProtocol.WriteAsync(stream, PortableBrokerProtocol.Output, 0, "ready\r\n"u8.ToArray(), default);
+        await PortableBrokerProtocol.WriteAsync(stream, PortableBrokerProtocol.RoutingInvalidated, 0, Words(4), default);
+        await PortableBrokerProtocol.WriteAsync(stream, PortableBrokerProtocol.Output, 0, "x"u8.ToArray(), default);
+        var bytes = stream.ToArray();
+        // The last frame, an event, claims a request id.
+        BinaryPrimitives.WriteUInt32LittleEndian(bytes.AsSpan(bytes.Length - 5), 4);
+        List<string> lines = [];
+        List<PortableBrokerProtocol.Frame> frames = [];
+        PortableBrokerFailureCode? end = null;
+
+        await PortableBrokerReceiver.RunAsync(new MemoryStream(bytes), frames.Add, lines.Add, code => end = code, default);
+
+        Assert.Equal(["engine ready"], lines);
+        Assert.Equal(RoutingInvalidationReason.WatcherLost, PortableBrokerProtocol.DecodeInvalidation(Assert.Single(frames).Payload));
+        Assert.Equal(PortableBrokerFailureCode.ProtocolInvalid, end);
     }
 
     [Fact]
