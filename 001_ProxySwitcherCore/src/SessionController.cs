@@ -415,8 +415,8 @@ public sealed class SessionController : IAsyncDisposable
                 updateHttpStatus = updateDiagnostics.HttpStatus,
                 exitStatus = exitIp.Current.Status switch
                 {
-                    ProxyExitIpStatus.Pending => "pending",
-                    ProxyExitIpStatus.Available => "available",
+                    ProxyExitIpStatus.Detecting => "pending",
+                    ProxyExitIpStatus.Detected => "available",
                     ProxyExitIpStatus.Failed => "failed",
                     _ => "not_determined",
                 },
