@@ -103,8 +103,7 @@ public sealed class ConnectGatewayTests(ProxyDaemons daemons) : IClassFixture<Pr
     public async Task RejectedTarget_ReachesTargetEventsAndTrace(string kind, string target, int code)
     {
         target = string.Format(target, ProxyDaemons.FreePort());
-        var folder = Directory.CreateTempSubdirectory("gateway-log-").FullName;
-        using var log = new DiagnosticLog(folder);
+        using var log = new DiagnosticLog(Path.Combine(daemons.Folder, "log-" + kind));
         await using var gateway = Gateway(kind, log: log);
         var rejected = new List<(string, string, int)>();
         gateway.TargetRejected += (where, status) => rejected.Add((where, "Http", status));
@@ -124,7 +123,6 @@ public sealed class ConnectGatewayTests(ProxyDaemons daemons) : IClassFixture<Pr
         Assert.Contains(target, Assert.Single(warnings));
         Assert.NotEqual("blocked", state);
         Assert.Contains("Outcome=TargetRejected", File.ReadAllText(log.CurrentFilePath));
-        Directory.Delete(folder, true);
     }
 
     [Fact]

@@ -26,6 +26,10 @@ public sealed class ProxyDaemons : IDisposable
     public int Socks5 { get; } = FreePort();
     public int Socks5Tls { get; } = FreePort();
     public int Socks4 { get; } = FreePort();
+    /// <summary>
+    /// Configurations, certificates and logs; removed with the daemons.
+    /// </summary>
+    public string Folder => directory;
     private readonly string directory = Directory.CreateTempSubdirectory("gateway-tests-").FullName;
     private readonly List<Process> processes = new();
     private readonly List<TcpListener> listeners = new();
