@@ -22,7 +22,7 @@ public static class ConfigBuilder
     /// <summary>
     /// User name of the engine at the local gateway; the gateway token is its password.
     /// </summary>
-    private const string GatewayUser = "proxyswitcher";
+    private const string GatewayUser = "ProxySwitcher";
     private const string BadTelegramPathError = "Укажите полный путь с буквой диска к .exe без параметров. Сетевые пути, маски и device paths не поддерживаются.";
 
     /// <summary>

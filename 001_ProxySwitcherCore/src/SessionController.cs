@@ -278,7 +278,7 @@ public sealed class SessionController : IAsyncDisposable
         lock (failurePublicationLock)
         {
             engine = value;
-            AttachEngineExit(value);
+            if (value is not null) AttachEngineExit(value);
         }
     }
 
