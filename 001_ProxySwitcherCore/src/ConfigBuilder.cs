@@ -19,10 +19,6 @@ public static class ConfigBuilder
         "ProxySwitcher.UpdateProgress.exe", "sing-box.exe", "PlanetVPN.exe", "PlanetVPNService.exe",
         "PlanetVPNClient.exe", "openvpn.exe", "wireguard.exe", "wintun.exe"
     ];
-    /// <summary>
-    /// User name of the engine at the local gateway; the gateway token is its password.
-    /// </summary>
-    private const string GatewayUser = "ProxySwitcher";
     private const string BadTelegramPathError = "Укажите полный путь с буквой диска к .exe без параметров. Сетевые пути, маски и device paths не поддерживаются.";
 
     /// <summary>
@@ -105,7 +101,7 @@ public static class ConfigBuilder
         var outbounds = new JsonArray(new JsonObject
         {
             ["type"] = "http", ["tag"] = "nl", ["server"] = "127.0.0.1", ["server_port"] = gatewayPort,
-            ["username"] = GatewayUser, ["password"] = gatewayToken,
+            ["username"] = ConnectGateway.LocalUsername, ["password"] = gatewayToken,
         });
         if (plan is null) outbounds.Add(new JsonObject { ["type"] = "direct", ["tag"] = "direct" });
         else
