@@ -73,12 +73,6 @@ public static class ConfigBuilder
     public static string Build(AppSettings settings, int gatewayPort, string gatewayToken, bool tun,
         int mixedPort, int? controllerPort, CoreControlOptions control, Ipv4RoutingPlan? plan)
     {
-        ArgumentNullException.ThrowIfNull(settings);
-        ArgumentNullException.ThrowIfNull(control);
-        ArgumentException.ThrowIfNullOrEmpty(gatewayToken);
-        ArgumentOutOfRangeException.ThrowIfNotEqual(gatewayPort is >= 1 and <= 65535, true, nameof(gatewayPort));
-        ArgumentOutOfRangeException.ThrowIfNotEqual(tun || mixedPort is >= 1 and <= 65535, true, nameof(mixedPort));
-
         // Chosen traffic: the applications (bare names by process name, full paths by process
         // path), Telegram, the domains with their subdomains, and what the guarded presets expand
         // to, so that guarded services never leave directly while the session runs.
@@ -147,6 +141,10 @@ public static class ConfigBuilder
             new JsonObject { ["action"] = "sniff" },
             new JsonObject { ["protocol"] = "dns", ["action"] = "hijack-dns" });
         foreach (var rule in Direct(new JsonObject { ["process_name"] = Array(ServiceProcesses) })) rules.Add(rule);
+        // The proxy server itself is reached directly, whoever connects to it.
+        var proxyHost = ValidateProxyHost(settings.ProxyHost);
+        foreach (var rule in Direct(new JsonObject { [IPAddress.TryParse(proxyHost, out _) ? "ip_cidr" : "domain"] = Array([proxyHost]) }))
+            rules.Add(rule);
         string final;
         if (settings.ProxyAllPc)
         {

@@ -50,7 +50,8 @@ public class ConfigBuilderTests
         var block = rules.FindIndex(r => r.Contains("\"udp\",\"icmp\"") && r.Contains("reject"));
         var service = rules.FindIndex(r => r.Contains("ProxySwitcher.exe") && r.Contains("direct-0"));
         var local = rules.FindIndex(r => r.Contains("ip_is_private") && r.Contains("direct-1"));
-        Assert.True(block > service && block > local && service >= 0 && local >= 0, string.Join("\n", rules));
+        var proxy = rules.FindIndex(r => r.Contains("\"domain\":[\"proxy.example\"]") && r.Contains("direct-0"));
+        Assert.True(block > service && block > local && block > proxy && service >= 0 && local >= 0 && proxy >= 0, string.Join("\n", rules));
         Assert.DoesNotContain(rules.Skip(block + 1), r => r.Contains("direct"));
         Assert.Contains(config["dns"]!["rules"]!.AsArray(), r => Strings(r!["query_type"]).SequenceEqual(["AAAA"]) && r["domain_suffix"] is null);
         Assert.Equal(control.Secret, (string?)config["experimental"]!["clash_api"]!["secret"]);
