@@ -4,7 +4,8 @@
 //   run -c FILE    serves the configuration's mixed inbound, relaying each HTTP CONNECT through the
 //                  HTTP outbound "nl", and its Clash API's GET /connections (Bearer secret) with
 //                  the connections it relays. Route rules are checked, not applied: every
-//                  connection goes through "nl". TUN inbounds pass the check but are not served.
+//                  connection goes through "nl". TUN inbounds pass the check but are not served:
+//                  with one, run serves only the Clash API.
 // Like sing-box, it logs to standard error, including "restful api listening at ADDRESS".
 using System.Collections.Concurrent;
 using System.Net;
@@ -26,8 +27,8 @@ try
 {
     config = Config.Load(path);
     if (command == "check") return 0;
-    if (config.Mixed is null || config.Upstream is null || config.Controller is null)
-        throw new InvalidDataException("the stand-in serves only a mixed inbound, the \"nl\" HTTP outbound and the Clash API");
+    if (config.Upstream is null || config.Controller is null)
+        throw new InvalidDataException("the stand-in serves only a mixed or TUN inbound, the \"nl\" HTTP outbound and the Clash API");
 }
 catch (Exception error) when (error is IOException or InvalidDataException or JsonException or InvalidOperationException or FormatException or UnauthorizedAccessException)
 {
@@ -111,14 +112,14 @@ sealed class Engine(Config config)
 
     public async Task RunAsync()
     {
-        var mixed = new TcpListener(config.Mixed!);
-        mixed.Start();
-        Log($"inbound/mixed[mixed-in]: tcp server started at {mixed.LocalEndpoint}");
+        var mixed = config.Mixed is null ? null : new TcpListener(config.Mixed);
+        mixed?.Start();
+        if (mixed is not null) Log($"inbound/mixed[mixed-in]: tcp server started at {mixed.LocalEndpoint}");
         var api = new TcpListener(config.Controller!);
         api.Start();
         Log($"clash-api: restful api listening at {api.LocalEndpoint}");
         Log("sing-box started");
-        await Task.WhenAll(AcceptAsync(mixed, RelayAsync), AcceptAsync(api, ApiAsync));
+        await Task.WhenAll(mixed is null ? Task.CompletedTask : AcceptAsync(mixed, RelayAsync), AcceptAsync(api, ApiAsync));
     }
 
     private static async Task AcceptAsync(TcpListener listener, Func<TcpClient, Task> serve)
