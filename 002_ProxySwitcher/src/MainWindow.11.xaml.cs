@@ -41,7 +41,7 @@ public partial class MainWindow : Window
         {
             _session.StatusChanged -= OnSessionStatus;
             _session.ExitIpChanged -= OnExitIpChanged;
-            try { await _session.DisposeAsync(); }
+            try { await _session.DisposeAsync(); if (_broker is not null) await _broker.DisposeAsync(); }
             catch (Exception exception) { Diagnostics?.Exception("ui.dispose", exception); }
         }
         if (_powerEventsSubscribed)

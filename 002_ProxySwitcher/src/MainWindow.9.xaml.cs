@@ -126,7 +126,10 @@ public partial class MainWindow : Window
         Height = Math.Min(Height, Math.Max(MinHeight, SystemParameters.WorkArea.Height - 32));
         LoadProfiles();
         Loaded += OnInitialGeoLookup;
-        _session = new SessionController(RuntimePaths.EnginePath, Diagnostics);
+        // The elevated network component starts with the window; a connect waits for it to be ready.
+        _broker = new AppLifetimePortableEngineBroker(ct => PortableBroker.LaunchAsync(ct));
+        _ = _broker.InitializeAsync();
+        _session = new SessionController(RuntimePaths.EnginePath, Diagnostics, _broker);
         _session.StatusChanged += OnSessionStatus;
         _session.ExitIpChanged += OnExitIpChanged;
         _connectionTimer.Tick += (_, _) => RefreshConnections();

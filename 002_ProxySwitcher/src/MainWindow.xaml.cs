@@ -78,6 +78,7 @@ public partial class MainWindow : Window
     private UpdateStatus? _lastLoggedUpdateStatus;
     private VerifiedUpdatePackage? _installingPackage;
     private readonly SessionController _session;
+    private readonly AppLifetimePortableEngineBroker? _broker;
     private readonly bool _layoutCheck;
     private readonly Func<Task>? _isolatedStop;
     private readonly Func<AppSettings, string, string, CancellationToken, Task>? _isolatedConnect;
