@@ -307,7 +307,6 @@ public partial class MainWindow : Window
     {
         if (_closing || _disposed)
             return;
-        ShowFromTray();
         // _explicitExit is set before either exit path starts the close, so the close handling
         // sees an explicit exit request.
         _explicitExit = true;
@@ -318,6 +317,7 @@ public partial class MainWindow : Window
             _closeChoiceDialog?.Choose(WindowCloseChoice.Close);
             return;
         }
+        ShowFromTray();
         Close();
     }
     private void OnExitFromTray(object sender, RoutedEventArgs e) => RequestExitFromTray();

@@ -126,7 +126,8 @@ public partial class MainWindow : Window
         Height = Math.Min(Height, Math.Max(MinHeight, SystemParameters.WorkArea.Height - 32));
         LoadProfiles();
         Loaded += OnInitialGeoLookup;
-        // The elevated network component starts with the window; a connect waits for it to be ready.
+        // The elevated network component starts with the window; a connect made before it is
+        // ready is refused at once.
         _broker = new AppLifetimePortableEngineBroker(ct => PortableBroker.LaunchAsync(ct));
         _ = _broker.InitializeAsync();
         _session = new SessionController(RuntimePaths.EnginePath, Diagnostics, _broker);
