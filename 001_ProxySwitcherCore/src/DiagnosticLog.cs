@@ -80,7 +80,13 @@ public sealed class DiagnosticLog : IDisposable
 
     public void WriteState(object state)
     {
-        var json = Redact(JsonSerializer.Serialize(state));
+        var json = JsonSerializer.Serialize(state);
+        // The serializer escapes characters such as + " \ and every non-ASCII one, so each secret
+        // is also hidden in its escaped form.
+        lock (gate)
+            foreach (var secret in secrets)
+                json = json.Replace(JsonEncodedText.Encode(secret).ToString(), "***", StringComparison.Ordinal);
+        json = Redact(json);
         lock (gate)
         {
             if (disposed || !IsAvailable) return;
