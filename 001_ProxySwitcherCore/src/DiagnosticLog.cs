@@ -90,12 +90,7 @@ public sealed class DiagnosticLog : IDisposable
         lock (gate)
         {
             if (disposed || !IsAvailable) return;
-            try
-            {
-                var temporary = StatePath + ".tmp";
-                File.WriteAllText(temporary, json, Encoding.UTF8);
-                File.Move(temporary, StatePath, true);
-            }
+            try { ProfileStore.WriteAside(StatePath, Encoding.UTF8.GetBytes(json)); }
             catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
             {
                 IsAvailable = false;
