@@ -115,20 +115,8 @@ internal sealed class PortableUserFilePolicy : IZipSecurityPolicy, IZipRelativeF
         {
             RequirePlainFolder(backup);
             ZipArchivePolicy.RejectLinks(backup);
-            // The old backup goes first; the replace then moves the previous target into its name.
-            if (File.Exists(backup))
-            {
-                using (ZipArchivePolicy.OpenFileLease(backup, this)) { }
-                File.Delete(backup);
-            }
         }
-        // A replace needs an existing target, so the first write is a plain move.
-        if (File.Exists(target))
-        {
-            using (ZipArchivePolicy.OpenFileLease(target, this)) { }
-            File.Replace(temporary, target, backup, ignoreMetadataErrors: false);
-        }
-        else File.Move(temporary, target, false);
+        ZipUpdateTransaction.ReplaceFile(temporary, target, backup, this);
     }
 
     private static void RequirePlainFolder(string path) =>

@@ -898,6 +898,12 @@ public class ZipUpdateTransaction
         if (security is IZipRelativeFilePolicy relative) { relative.Replace(temporary, target, backup); return; }
         ZipArchivePolicy.RejectLinks(target);
         if (backup is not null) ZipArchivePolicy.RejectLinks(backup);
+        ReplaceFile(temporary, target, backup, security);
+    }
+
+    /// <summary>The caller has checked the three paths.</summary>
+    internal static void ReplaceFile(string temporary, string target, string? backup, IZipSecurityPolicy security)
+    {
         // The old backup is deleted first, and File.Replace then moves the previous target into
         // the backup name.
         if (backup is not null && File.Exists(backup))
