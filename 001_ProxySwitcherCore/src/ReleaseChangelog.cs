@@ -485,7 +485,7 @@ public static class ReleaseChangelog
     /// the revision is dropped. Without this, 1.0 and 1.0.0 would be different dictionary keys and
     /// would not compare equal.
     /// </summary>
-    private static Version NormalizeThreePart(Version v)
+    internal static Version NormalizeThreePart(Version v)
         => new(Math.Max(0, v.Major), Math.Max(0, v.Minor), Math.Max(0, v.Build));
 
     /// <summary>

@@ -50,13 +50,13 @@ public static class ZipReleaseManifest
     /// "01.2.3" and "1.2" fail, so Version.Parse always gets three components. The timeout bounds
     /// the matching time.
     /// </summary>
-    private static readonly Regex ReleaseVersion = new(
+    internal static readonly Regex ReleaseVersion = new(
         @"\A(0|[1-9][0-9]{0,3})\.(0|[1-9][0-9]{0,3})\.(0|[1-9][0-9]{0,3})\z",
         RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
     /// <summary>
     /// Exactly 64 lowercase hex characters are allowed. Uppercase digests are rejected.
     /// </summary>
-    private static readonly Regex Hash = new("\\A[a-f0-9]{64}\\z",
+    internal static readonly Regex Hash = new("\\A[a-f0-9]{64}\\z",
         RegexOptions.CultureInvariant, TimeSpan.FromMilliseconds(100));
 
     public static ZipReleaseOffer Verify(ReadOnlyMemory<byte> envelopeBytes,
@@ -202,7 +202,7 @@ public static class ZipReleaseManifest
     /// <summary>
     /// Only whole-second UTC with a literal "Z" is accepted. Fractions and numeric offsets fail.
     /// </summary>
-    private static bool TryUtc(string text, out DateTimeOffset value) =>
+    internal static bool TryUtc(string text, out DateTimeOffset value) =>
         DateTimeOffset.TryParseExact(text, "yyyy-MM-dd'T'HH:mm:ss'Z'",
             CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal, out value);
 
