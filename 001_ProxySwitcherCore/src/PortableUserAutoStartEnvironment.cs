@@ -16,15 +16,14 @@ internal sealed class PortableUserAutoStartEnvironment : IPortableUserAutoStartE
     /// </summary>
     public string LauncherPath => Path.Combine(Path.TrimEndingDirectorySeparator(Path.GetFullPath(root)), "ProxySwitcher.exe");
 
-    public string CurrentSid
+    public string CurrentSid => ReadCurrentSid();
+
+    internal static string ReadCurrentSid()
     {
-        get
-        {
-            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-            using var identity = WindowsIdentity.GetCurrent();
-            // A token without a user SID is reported as IOException.
-            return identity.User?.Value ?? throw new IOException();
-        }
+        if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
+        using var identity = WindowsIdentity.GetCurrent();
+        // A token without a user SID is reported as IOException.
+        return identity.User?.Value ?? throw new IOException();
     }
 
     public void DemandMedium() => PortableUserToken.Current().DemandMedium();
@@ -37,9 +36,7 @@ internal sealed class PortableUserAutoStartEnvironment : IPortableUserAutoStartE
     /// "-500".
     /// </summary>
     internal static bool Eligible(PortableUserToken token, string sid)
-        => !token.Administrator && !token.Elevated &&
-            token.Integrity >= 0x2000 && token.Integrity < 0x3000 &&
-            !token.UiAccess && !sid.EndsWith("-500", StringComparison.Ordinal);
+        => token.StandardUser && !sid.EndsWith("-500", StringComparison.Ordinal);
 
     public IDisposable AcquireVerifiedLaunchLease()
     {

@@ -26,12 +26,15 @@ internal sealed record PortableUserToken(bool Administrator, bool Elevated, int 
     }
 
     /// <summary>
-    /// A portable copy runs and changes its files only as a standard user: not administrator, not
-    /// elevated, no UI access, integrity from medium up to but not including high.
+    /// A standard user: not administrator, not elevated, no UI access, integrity from medium up to
+    /// but not including high.
     /// </summary>
+    internal bool StandardUser => !Administrator && !Elevated && !UiAccess && Integrity is >= 0x2000 and < 0x3000;
+
+    /// <summary>A portable copy runs and changes its files only as a standard user.</summary>
     internal void DemandMedium()
     {
-        if (Administrator || Elevated || UiAccess || Integrity is < 0x2000 or >= 0x3000)
+        if (!StandardUser)
             throw new UnauthorizedAccessException("Portable-копию ProxySwitcher нужно запускать от имени обычного пользователя, без прав администратора.");
     }
 

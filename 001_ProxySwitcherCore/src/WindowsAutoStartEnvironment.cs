@@ -1,5 +1,3 @@
-using System.Security.Principal;
-
 namespace ProxySwitcher.Core;
 
 /// <summary>
@@ -13,15 +11,7 @@ internal sealed class WindowsAutoStartEnvironment : IAutoStartEnvironment
     internal const string NotInstalledMessage =
         "Автозапуск при входе в Windows доступен только установленной копии ProxySwitcher в Program Files.";
 
-    public string CurrentSid
-    {
-        get
-        {
-            if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-            using var identity = WindowsIdentity.GetCurrent();
-            return identity.User?.Value ?? throw new IOException();
-        }
-    }
+    public string CurrentSid => PortableUserAutoStartEnvironment.ReadCurrentSid();
 
     /// <summary>
     /// Waits up to ten seconds for another process's change to finish. A mutex abandoned by a
