@@ -248,9 +248,7 @@ internal sealed class ConnectGateway : IAsyncDisposable
             var cancel = budget.Token;
             if (trace is not null) trace.ProxyId = Interlocked.Increment(ref proxyIds);
             Mark("proxy.dns");
-            var addresses = IPAddress.TryParse(endpoint.Host, out var literal)
-                ? [literal]
-                : await Dns.GetHostAddressesAsync(endpoint.Host, cancel).ConfigureAwait(false);
+            var addresses = await ResolveProxyAsync(cancel).ConfigureAwait(false);
             if (!allowLoopback && addresses.Any(a => IPAddress.IsLoopback(a) || a.Equals(IPAddress.Any) || a.Equals(IPAddress.IPv6Any)))
                 throw new UserVisibleException("Адрес прокси указывает на этот компьютер. Укажите внешний прокси-сервер.");
             Mark("proxy.tcp");
@@ -566,12 +564,14 @@ internal sealed class ConnectGateway : IAsyncDisposable
 
     private async Task CheckRouteAsync(Ipv4RoutingPlan routingPlan, bool viaVpn, CancellationToken token)
     {
-        var addresses = IPAddress.TryParse(endpoint.Host, out var literal)
-            ? [literal]
-            : await Dns.GetHostAddressesAsync(endpoint.Host, token).ConfigureAwait(false);
-        foreach (var address in addresses.Where(a => a.AddressFamily == AddressFamily.InterNetwork))
+        foreach (var address in (await ResolveProxyAsync(token).ConfigureAwait(false)).Where(a => a.AddressFamily == AddressFamily.InterNetwork))
             routingPlan.SelectInterface(address, !viaVpn);
     }
+
+    private async Task<IPAddress[]> ResolveProxyAsync(CancellationToken token) =>
+        IPAddress.TryParse(endpoint.Host, out var literal)
+            ? [literal]
+            : await Dns.GetHostAddressesAsync(endpoint.Host, token).ConfigureAwait(false);
 
     private bool StillRouted(Tunnel tunnel)
     {

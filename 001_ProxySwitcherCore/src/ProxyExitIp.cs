@@ -109,23 +109,15 @@ internal static class ProxyExitIpService
         using var response = await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token)
             .ConfigureAwait(false);
         response.EnsureSuccessStatusCode();
-        // One spare byte shows a body past the limit even without Content-Length.
-        var buffer = new byte[GeoCountryService.MaximumResponseBytes + 1];
         using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
-        int count = 0, read;
-        while (count < buffer.Length &&
-               (read = await input.ReadAsync(buffer.AsMemory(count), token).ConfigureAwait(false)) != 0)
-            count += read;
-        if (count <= GeoCountryService.MaximumResponseBytes)
-        {
-            using var document = JsonDocument.Parse(buffer.AsMemory(0, count), new JsonDocumentOptions { MaxDepth = 4 });
-            var values = document.RootElement.ValueKind == JsonValueKind.Object
-                ? document.RootElement.EnumerateObject().Where(p => p.NameEquals("ip")).ToArray()
-                : [];
-            if (values.Length == 1 && values[0].Value.ValueKind == JsonValueKind.String &&
-                IPAddress.TryParse(values[0].Value.GetString(), out var address))
-                return address.ToString();
-        }
+        var body = await UpdateClient.ReadBoundedAsync(input, GeoCountryService.MaximumResponseBytes, token).ConfigureAwait(false);
+        using var document = JsonDocument.Parse(body, new JsonDocumentOptions { MaxDepth = 4 });
+        var values = document.RootElement.ValueKind == JsonValueKind.Object
+            ? document.RootElement.EnumerateObject().Where(p => p.NameEquals("ip")).ToArray()
+            : [];
+        if (values.Length == 1 && values[0].Value.ValueKind == JsonValueKind.String &&
+            IPAddress.TryParse(values[0].Value.GetString(), out var address))
+            return address.ToString();
         throw new IOException("Служба адреса вернула некорректный ответ.");
     }
 }
