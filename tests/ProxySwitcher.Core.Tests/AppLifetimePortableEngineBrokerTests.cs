@@ -19,7 +19,7 @@ public class AppLifetimePortableEngineBrokerTests
         public ValueTask DisposeAsync() { Disposed = true; return ValueTask.CompletedTask; }
     }
 
-    private static Task Reaches(AppLifetimePortableEngineBroker broker, AppLifetimeBrokerState state)
+    internal static Task Reaches(AppLifetimePortableEngineBroker broker, AppLifetimeBrokerState state)
     {
         var reached = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         broker.StateChanged += value => { if (value == state) reached.TrySetResult(); };

@@ -174,12 +174,11 @@ public class PortableBrokerTests
         // The program's own wrapper, as the window creates it; the "broker" exits with code 2 at once.
         await using var broker = new AppLifetimePortableEngineBroker(ct => PortableBroker.LaunchAsync(
             (_, _) => Process.Start(new ProcessStartInfo(ConfigBuilderTests.EnginePath) { RedirectStandardError = true }), ct));
-        var stopped = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        broker.StateChanged += state => { if (state == AppLifetimeBrokerState.Stopped) stopped.TrySetResult(); };
+        var stopped = AppLifetimePortableEngineBrokerTests.Reaches(broker, AppLifetimeBrokerState.Stopped);
 
         var error = await Assert.ThrowsAsync<PortableBrokerFailureException>(() => broker.InitializeAsync());
         Assert.Equal((PortableBrokerFailureCode.BrokerExited, 2), (error.Code, error.BrokerExitCode));
-        await stopped.Task.WaitAsync(Wait);
+        await stopped;
         Assert.True(broker.IsExitConfirmed);
     }
 }

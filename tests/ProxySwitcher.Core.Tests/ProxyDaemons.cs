@@ -109,7 +109,7 @@ public sealed class ProxyDaemons : IDisposable
         return listener;
     }
 
-    private static async Task Serve(TcpListener listener, Func<NetworkStream, Task> handle)
+    internal static async Task Serve(TcpListener listener, Func<NetworkStream, Task> handle)
     {
         while (true)
         {

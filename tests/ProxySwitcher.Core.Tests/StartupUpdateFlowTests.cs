@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using ProxySwitcher.Core;
 
 namespace ProxySwitcher.Core.Tests;
@@ -18,7 +17,7 @@ public class StartupUpdateFlowTests
         {
             if (!File.Exists(pending)) return new(QueuedUpdateKind.NoQueue);
             var offer = await transaction.ReadQueuedOfferAsync(token);
-            return new(QueuedUpdateKind.Ready, offer.Version, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(pending))).ToLowerInvariant());
+            return new(QueuedUpdateKind.Ready, offer.Version, ZipReleaseFixture.Hex(File.ReadAllBytes(pending)));
         }
 
         public Task PrepareAsync(QueuedUpdateInspection offer, IProgress<ZipPreparationProgress> progress, CancellationToken token) =>

@@ -26,7 +26,7 @@ public sealed class UpdateMonitorTests : IDisposable
             version,
             publishedUtc = now.AddMinutes(-1).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
             expiresUtc = now.AddDays(7).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'"),
-            installer = new { path = "setup.exe", length = Installer.Length, sha256 = Convert.ToHexStringLower(SHA256.HashData(hashed)) }
+            installer = new { path = "setup.exe", length = Installer.Length, sha256 = ZipReleaseFixture.Hex(hashed) }
         });
         lock (server.Files)
         {

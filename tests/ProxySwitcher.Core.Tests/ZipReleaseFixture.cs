@@ -53,11 +53,8 @@ internal sealed class ZipReleaseFixture : IDisposable
             files = listed.Select(file => new { path = file.Key, length = file.Value.LongLength, sha256 = Hex(file.Value) }),
             launcher = new { length = Launcher.LongLength, sha256 = Hex(Launcher) }
         });
-        return (Envelope(payload, key.SignData(payload, HashAlgorithmName.SHA256, DSASignatureFormat.IeeeP1363FixedFieldConcatenation)), package);
+        return (LoopbackHttpsServer.Envelope(key, payload), package);
     }
-
-    public static byte[] Envelope(byte[] payload, byte[] signature) => JsonSerializer.SerializeToUtf8Bytes(
-        new { payload = Convert.ToBase64String(payload), signature = Convert.ToBase64String(signature) });
 
     public static string Hex(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
