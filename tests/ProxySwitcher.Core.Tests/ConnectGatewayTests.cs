@@ -29,14 +29,19 @@ public sealed class ConnectGatewayTests(ProxyDaemons daemons) : IClassFixture<Pr
     /// Sends a CONNECT to the started gateway's listener, as the engine's "nl" outbound does, and
     /// returns the stream with the reply header (empty when the gateway closed without one).
     /// </summary>
-    private static async Task<(NetworkStream, string)> LocalConnect(ConnectGateway gateway, string target, bool token = true)
+    private static Task<(NetworkStream, string)> LocalConnect(ConnectGateway gateway, string target, bool token = true) =>
+        LocalConnect(gateway.Port, target, token
+            ? Convert.ToBase64String(Encoding.ASCII.GetBytes(ConnectGateway.LocalUsername + ":" + gateway.Token))
+            : null);
+
+    /// <summary>A CONNECT to a local port, with Basic authorization when it is given.</summary>
+    internal static async Task<(NetworkStream, string)> LocalConnect(int port, string target, string? authorization)
     {
         var client = new TcpClient();
-        await client.ConnectAsync(IPAddress.Loopback, gateway.Port, Soon);
+        await client.ConnectAsync(IPAddress.Loopback, port, Soon);
         var stream = client.GetStream();
-        var authorization = Convert.ToBase64String(Encoding.ASCII.GetBytes(ConnectGateway.LocalUsername + ":" + gateway.Token));
         await stream.WriteAsync(Encoding.ASCII.GetBytes($"CONNECT {target} HTTP/1.1\r\nHost: {target}\r\n" +
-            (token ? $"Proxy-Authorization: Basic {authorization}\r\n" : "") + "\r\n"), Soon);
+            (authorization is null ? "" : $"Proxy-Authorization: Basic {authorization}\r\n") + "\r\n"), Soon);
         var reply = new StringBuilder();
         var one = new byte[1];
         while (!reply.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(one, Soon) == 1)
@@ -44,7 +49,7 @@ public sealed class ConnectGatewayTests(ProxyDaemons daemons) : IClassFixture<Pr
         return (stream, reply.ToString());
     }
 
-    private static async Task<string> Echo(Stream stream, string text)
+    internal static async Task<string> Echo(Stream stream, string text)
     {
         await stream.WriteAsync(Encoding.ASCII.GetBytes(text), Soon);
         var buffer = new byte[text.Length];

@@ -1,7 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 
 namespace ProxySwitcher.Core.Tests;
 
@@ -60,20 +57,12 @@ public sealed class SessionControllerTests(ProxyDaemons daemons) : IClassFixture
         Assert.Equal(("connected", true), (connected.PhaseName, connected.IsRunning));
 
         // A client of the mixed port, as a program pointed at it, reaches the echo target.
-        using (var client = new TcpClient())
+        var target = $"127.0.0.1:{daemons.Echo}";
+        var (stream, reply) = await ConnectGatewayTests.LocalConnect(mixedPort, target, null);
+        using (stream)
         {
-            await client.ConnectAsync(IPAddress.Loopback, mixedPort, Soon);
-            var stream = client.GetStream();
-            var target = $"127.0.0.1:{daemons.Echo}";
-            await stream.WriteAsync(Encoding.ASCII.GetBytes($"CONNECT {target} HTTP/1.1\r\nHost: {target}\r\n\r\n"), Soon);
-            var reply = new StringBuilder();
-            for (var one = new byte[1]; !reply.ToString().EndsWith("\r\n\r\n"); reply.Append((char)one[0]))
-                await stream.ReadExactlyAsync(one, Soon);
-            Assert.StartsWith("HTTP/1.1 200 ", reply.ToString());
-            await stream.WriteAsync("ping"u8.ToArray(), Soon);
-            var echo = new byte[4];
-            await stream.ReadExactlyAsync(echo, Soon);
-            Assert.Equal("ping", Encoding.ASCII.GetString(echo));
+            Assert.StartsWith("HTTP/1.1 200 ", reply);
+            Assert.Equal("ping", await ConnectGatewayTests.Echo(stream, "ping"));
 
             await Until(() => connected.Connections.Snapshot().Any(r => r.Target == target && r.Route == "nl" &&
                 r.State == "Подключено" && r.SentBytes == 4), "the relayed connection in Connections");
