@@ -41,7 +41,12 @@ internal sealed class ZipReleaseFixture : IDisposable
         using var zip = new MemoryStream();
         using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, true))
             foreach (var (path, bytes) in packed ?? listed)
-                using (var entry = archive.CreateEntry(path).Open()) entry.Write(bytes);
+            {
+                // A fixed time, so that two builds of one release are the same bytes.
+                var entry = archive.CreateEntry(path);
+                entry.LastWriteTime = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                using (var stream = entry.Open()) stream.Write(bytes);
+            }
         var package = zip.ToArray();
         string Utc(DateTimeOffset value) => value.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
         var published = DateTimeOffset.UtcNow.AddDays(-publishedDaysAgo).AddHours(-1);
