@@ -17,7 +17,7 @@ public static class WindowsIpv4Planner
     public const int MaxEgressPrefixes = 1_024;
     public const int MaxCapturePrefixes = 8_192;
 
-    public const int IpDadStateTentative = 0x02;
+    public const int IpDadStateTentative = 0x01;
     public const int IpDadStatePreferred = 0x04;
 
     /// <summary>

@@ -52,6 +52,8 @@ public class WindowsIpv4PlannerTests
     {
         var snapshot = Snapshot(WindowsIpv4Planner.IpDadStateTentative);
         Assert.True(WindowsIpv4Planner.HasTentativeActiveAddress(snapshot));
+        // NL_DAD_STATE 2 is a duplicate address, not a tentative one.
+        Assert.False(WindowsIpv4Planner.HasTentativeActiveAddress(Snapshot(2)));
         Assert.False(WindowsIpv4Planner.TryBuildPlan(snapshot, 5, out var plan, out var code));
         Assert.Null(plan);
         Assert.Equal(6U, code);
