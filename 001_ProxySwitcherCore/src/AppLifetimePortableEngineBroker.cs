@@ -114,8 +114,9 @@ public sealed class AppLifetimePortableEngineBroker : IPortableEngineBroker, IAs
         }
         // Handlers run outside the lock, and each is isolated so that one throwing does not stop
         // the rest.
-        if (StateChanged is not null)
-            foreach (Action<AppLifetimeBrokerState> callback in StateChanged.GetInvocationList())
+        var handlers = StateChanged;
+        if (handlers is not null)
+            foreach (Action<AppLifetimeBrokerState> callback in handlers.GetInvocationList())
             {
                 try { callback(value); } catch { }
             }

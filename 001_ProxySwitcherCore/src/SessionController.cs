@@ -222,7 +222,7 @@ public sealed class SessionController : IAsyncDisposable
         this.broker = broker;
         if (broker is not null)
         {
-            broker.EngineOutput += line => diagnostics?.CoreLine("broker", line);
+            broker.EngineOutput += OnBrokerOutput;
             broker.NetworkInvalidated += OnNetworkInvalidated;
             broker.NetworkPlanChanged += OnNetworkPlanChanged;
         }
@@ -642,6 +642,8 @@ public sealed class SessionController : IAsyncDisposable
     /// or is in stop_unknown. The action token is read under actionLock because cleanup disposes
     /// and clears action.
     /// </summary>
+    private void OnBrokerOutput(string line) => diagnostics?.CoreLine("broker", line);
+
     private void OnNetworkPlanChanged(Ipv4RoutingPlan updatedPlan)
     {
         ConnectGateway? affected;
@@ -1192,6 +1194,7 @@ public sealed class SessionController : IAsyncDisposable
         await StopAsync();
         if (broker is not null)
         {
+            broker.EngineOutput -= OnBrokerOutput;
             broker.NetworkInvalidated -= OnNetworkInvalidated;
             broker.NetworkPlanChanged -= OnNetworkPlanChanged;
         }

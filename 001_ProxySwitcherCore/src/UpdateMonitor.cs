@@ -55,8 +55,9 @@ public sealed class UpdateMonitor : IUpdateMonitor, IDisposable
         {
             if (started || disposed || client is null) return;
             started = true;
-            periodicTask = RunPeriodicAsync();
         }
+        // The first check runs and notifies at once, so it starts outside the lock.
+        periodicTask = RunPeriodicAsync();
     }
 
     private async Task RunPeriodicAsync()
