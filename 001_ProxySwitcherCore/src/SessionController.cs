@@ -637,13 +637,13 @@ public sealed class SessionController : IAsyncDisposable
         };
         return created;
     }
+    private void OnBrokerOutput(string line) => diagnostics?.CoreLine("broker", line);
+
     /// <summary>
     /// Plan updates are dropped once the session is not armed, is stopping, has been invalidated,
     /// or is in stop_unknown. The action token is read under actionLock because cleanup disposes
     /// and clears action.
     /// </summary>
-    private void OnBrokerOutput(string line) => diagnostics?.CoreLine("broker", line);
-
     private void OnNetworkPlanChanged(Ipv4RoutingPlan updatedPlan)
     {
         ConnectGateway? affected;
