@@ -35,6 +35,9 @@ public partial class MainWindow : Window
 
     internal static string AppendUnique(string existing, string[] additions)
     {
+        // Entries already on a line of the existing text, or repeated among the additions, are
+        // appended once at most; like the rules themselves, the match ignores case.
+        additions = additions.Except(existing.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries), StringComparer.OrdinalIgnoreCase).ToArray();
         if (additions.Length == 0)
         {
             return existing;
