@@ -48,7 +48,7 @@ public class ZipUpdateTransaction
                 return CommittedQueueCleanupOutcome.None;
             using var metadataFile = ZipArchivePolicy.OpenCleanupFileLease(metadataPath, security);
             // pending.json must be between 1 byte and 2 MiB; anything else stays on disk.
-            if (metadataFile.Stream.Length is < 1 or > 2_097_152) return CommittedQueueCleanupOutcome.Retained;
+            if (metadataFile.Stream.Length is < 1 or > ZipReleaseManifest.MaximumManifestBytes) return CommittedQueueCleanupOutcome.Retained;
             var metadata = new byte[(int)metadataFile.Stream.Length];
             metadataFile.Stream.ReadExactly(metadata);
             var queued = ZipReleaseManifest.VerifyInstalled(metadata, configuration);
@@ -97,17 +97,17 @@ public class ZipUpdateTransaction
             if (pointer.Token is not null || pointer.Floor != pointer.Version || QueueFileExists(Journal) || QueueFileExists(Acknowledgement)) return;
             var bootstrapPath = Path.Combine(root, "bootstrap.json");
             if (!QueueFileExists(bootstrapPath)) return;
-            var bootstrap = ZipReleaseManifest.VerifyInstalled(ReadBounded(bootstrapPath, 2_097_152), configuration);
+            var bootstrap = ZipReleaseManifest.VerifyInstalled(ReadBounded(bootstrapPath, ZipReleaseManifest.MaximumManifestBytes), configuration);
             // The current release and the bootstrap release are always kept.
             var keepCurrent = pointer.Version.ToString(3);
-            var keepPrevious = bootstrap.Version.ToString(3);
+            var keepBootstrap = bootstrap.Version.ToString(3);
             var releases = Path.Combine(root, "releases");
             if (Directory.Exists(releases))
                 foreach (var child in Directory.GetDirectories(releases))
                 {
                     var name = Path.GetFileName(child);
                     if (name.Equals(keepCurrent, StringComparison.OrdinalIgnoreCase)
-                        || name.Equals(keepPrevious, StringComparison.OrdinalIgnoreCase)
+                        || name.Equals(keepBootstrap, StringComparison.OrdinalIgnoreCase)
                         || !Version.TryParse(name, out var version)
                         || version >= pointer.Version)
                         continue;
@@ -185,9 +185,6 @@ public class ZipUpdateTransaction
     public IDisposable AcquireMutationLease() => AcquireNamedLease("transaction.lock");
     public IDisposable AcquireLaunchLease() => AcquireNamedLease("launch.lock");
 
-    // Encapsulates the root-swap-safe lease ordering:
-    // root-chain -> root (per-OS lease) -> Updates -> gate, with LeaseDirectory,
-    // VerifyLocalRoot, RejectLinks, and VerifySingleLink preserved.
     private IDisposable AcquireNamedLease(string gateName)
     {
         var leases = new List<IDisposable>();
@@ -321,7 +318,7 @@ public class ZipUpdateTransaction
     public ZipReleaseOffer ReadQueuedOffer()
     {
         using var _gate = AcquireMutationLease();
-        var offer = ZipReleaseManifest.Verify(ReadBounded(Path.Combine(Updates, "pending.json"), 2_097_152), configuration, utcNow());
+        var offer = ZipReleaseManifest.Verify(ReadBounded(Path.Combine(Updates, "pending.json"), ZipReleaseManifest.MaximumManifestBytes), configuration, utcNow());
         RequireNewOffer(ReadPointer(), offer);
         using var package = ZipArchivePolicy.OpenFileLease(QueuedPackagePath, security);
         VerifyPackage(package, offer);
@@ -332,7 +329,7 @@ public class ZipUpdateTransaction
     {
         cancellationToken.ThrowIfCancellationRequested();
         using var _gate = AcquireMutationLease();
-        var offer = ZipReleaseManifest.Verify(ReadBounded(Path.Combine(Updates, "pending.json"), 2_097_152), configuration, utcNow());
+        var offer = ZipReleaseManifest.Verify(ReadBounded(Path.Combine(Updates, "pending.json"), ZipReleaseManifest.MaximumManifestBytes), configuration, utcNow());
         RequireNewOffer(ReadPointer(), offer);
         using var package = ZipArchivePolicy.OpenFileLease(QueuedPackagePath, security);
         if (package.Length != offer.Length || !CryptographicOperations.FixedTimeEquals(
@@ -385,7 +382,7 @@ public class ZipUpdateTransaction
                 stageCreated = false;
             }
             // A failed or interrupted copy never becomes part of the launchable state.
-            using (var _final = VerifyRelease(offer.Version)) if (!SameImmutableRelease(_final.Offer, offer)) throw Invalid();
+            using (var verified = VerifyRelease(offer.Version)) if (!SameImmutableRelease(verified.Offer, offer)) throw Invalid();
             cancellationToken.ThrowIfCancellationRequested();
             var journal = new JournalData(Guid.NewGuid().ToString("N"), offer.Version, previous.Version, previous.Floor);
             var journalTemp = WriteTemporary(Updates, SerializeJournal(journal));
@@ -418,7 +415,7 @@ public class ZipUpdateTransaction
         // was inspected.
         if (inspected.Kind != QueuedUpdateKind.Ready || inspected.Version is null || inspected.ManifestSha256 is not { Length: 64 }) throw Invalid();
         using var _gate = AcquireMutationLease();
-        var metadata = ReadBounded(Path.Combine(Updates, "pending.json"), 2_097_152);
+        var metadata = ReadBounded(Path.Combine(Updates, "pending.json"), ZipReleaseManifest.MaximumManifestBytes);
         var offer = ZipReleaseManifest.Verify(metadata, configuration, utcNow());
         if (offer.Version != inspected.Version
             || !string.Equals(Convert.ToHexString(SHA256.HashData(metadata)), inspected.ManifestSha256, StringComparison.OrdinalIgnoreCase)) throw Invalid();
@@ -479,7 +476,7 @@ public class ZipUpdateTransaction
         if (inspected.Kind != QueuedUpdateKind.Ready || inspected.Version is null || inspected.ManifestSha256 is not { Length: 64 }
             || inspected.ManifestSha256.Any(c => c is not ((>= '0' and <= '9') or (>= 'a' and <= 'f')))) throw Invalid();
         using var _gate = AcquireMutationLease();
-        var metadata = ReadBounded(Path.Combine(Updates, "pending.json"), 2_097_152);
+        var metadata = ReadBounded(Path.Combine(Updates, "pending.json"), ZipReleaseManifest.MaximumManifestBytes);
         var offer = ZipReleaseManifest.Verify(metadata, configuration, utcNow());
         var hash = Convert.ToHexString(SHA256.HashData(metadata)).ToLowerInvariant();
         if (offer.Version != inspected.Version || hash != inspected.ManifestSha256) throw Invalid();
@@ -550,7 +547,7 @@ public class ZipUpdateTransaction
             || attempt.Version.ToString(3) != value.TargetVersion || attempt.ManifestSha256 != value.ManifestSha256
             || !QueueFileExists(Path.Combine(Updates, "startup-version-" + attempt.Version.ToString(3) + ".json")))
             throw Invalid();
-        var offer = ZipReleaseManifest.Verify(ReadBounded(Path.Combine(Updates, "pending.json"), 2_097_152), configuration, utcNow());
+        var offer = ZipReleaseManifest.Verify(ReadBounded(Path.Combine(Updates, "pending.json"), ZipReleaseManifest.MaximumManifestBytes), configuration, utcNow());
         RequireNewOffer(current, offer);
         // The pending.json still queued must be the exact manifest the attempt claimed.
         if (offer.Version != attempt.Version
@@ -744,7 +741,7 @@ public class ZipUpdateTransaction
     private VerifiedZipRelease VerifyRelease(Version version)
     {
         var directory = ReleaseDirectory(version);
-        var offer = ZipReleaseManifest.VerifyInstalled(ReadBounded(Path.Combine(directory, "release.json"), 2_097_152), configuration);
+        var offer = ZipReleaseManifest.VerifyInstalled(ReadBounded(Path.Combine(directory, "release.json"), ZipReleaseManifest.MaximumManifestBytes), configuration);
         if (offer.Version != version) throw Invalid();
         var release = ZipArchivePolicy.VerifyDirectory(directory, offer, verifyDigests: true, security);
         try
@@ -870,7 +867,7 @@ public class ZipUpdateTransaction
     {
         using var stream = ZipArchivePolicy.OpenFileLease(path, security);
         // Empty files and files longer than the limit are refused.
-        if (stream.Length is < 1 or > 2_147_483_647 || stream.Length > maximum) throw Invalid();
+        if (stream.Length is < 1 or > int.MaxValue || stream.Length > maximum) throw Invalid();
         var bytes = new byte[(int)stream.Length];
         stream.ReadExactly(bytes);
         return bytes;
