@@ -124,9 +124,9 @@ public sealed class ConnectionMonitor : IAsyncDisposable
         {
             try
             {
-                using CancellationTokenSource response = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                response.CancelAfter(TimeSpan.FromSeconds(3));
-                CancellationToken operation = response.Token;
+                using CancellationTokenSource requestTimeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                requestTimeout.CancelAfter(TimeSpan.FromSeconds(3));
+                CancellationToken operation = requestTimeout.Token;
                 using HttpResponseMessage message = await client.GetAsync("connections", HttpCompletionOption.ResponseHeadersRead, operation);
                 if (message.StatusCode != HttpStatusCode.OK) throw new IOException();
                 long? declared = message.Content.Headers.ContentLength;
@@ -196,8 +196,8 @@ public sealed class ConnectionMonitor : IAsyncDisposable
             string network = Text(metadata, "network", 16).ToLowerInvariant();
             if (!int.TryParse(portText, NumberStyles.None, CultureInfo.InvariantCulture, out int destinationPort)
                 || destinationPort is < 0 or > 65535 || (destinationPort == 0 && network != "icmp")) throw new IOException();
-            string process = Text(metadata, "processPath", 1024);
-            string application = process.Length == 0 ? "Не определено" : System.IO.Path.GetFileName(process);
+            string processPath = Text(metadata, "processPath", 1024);
+            string application = processPath.Length == 0 ? "Не определено" : System.IO.Path.GetFileName(processPath);
             string route = "Не определён";
             if (connection.TryGetProperty("chains", out JsonElement chains) && chains.ValueKind == JsonValueKind.Array)
             {
@@ -210,7 +210,7 @@ public sealed class ConnectionMonitor : IAsyncDisposable
             // An unreadable start time falls back to the observation time.
             if (DateTimeOffset.TryParse(Text(connection, "start", 64), CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset parsedStart)) started = parsedStart;
             incoming[rawId] = new ConnectionSnapshot(rawId, Safe(application), Safe(host + (destinationPort == 0 ? "" : ":" + destinationPort)), route, "Подключено", started, null,
-                Number(connection, "upload"), Number(connection, "download"), network is "tcp" or "udp" or "icmp" ? network.ToUpperInvariant() : "") { ProcessPath = Safe(process) };
+                Number(connection, "upload"), Number(connection, "download"), network is "tcp" or "udp" or "icmp" ? network.ToUpperInvariant() : "") { ProcessPath = Safe(processPath) };
         }
         lock (sync)
         {

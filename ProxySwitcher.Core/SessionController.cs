@@ -886,8 +886,7 @@ public sealed class SessionController : IAsyncDisposable
             {
                 throw new UserVisibleException("Проверенный сетевой компонент не готов. Перезапустите корневой ProxySwitcher.exe и подтвердите Windows UAC.");
             }
-            Ipv4RoutingPlan? preConnectPlan = isolatedEndpoint != null ? null : await broker!.PrepareNetworkAsync(action.Token);
-            networkPlan = preConnectPlan;
+            networkPlan = isolatedEndpoint != null ? null : await broker!.PrepareNetworkAsync(action.Token);
             Connections.ConfigureRouting(networkPlan);
             action.Token.ThrowIfCancellationRequested();
             // An invalidation raised while the plan was prepared aborts the connect before the

@@ -184,7 +184,7 @@ public static class WindowsIpv4Planner
             }
             try
             {
-                if (strictUtf8.GetByteCount(iface.Alias) > MaxEgressPrefixes)
+                if (strictUtf8.GetByteCount(iface.Alias) > 1024)
                     return false;
             }
             catch (EncoderFallbackException)
@@ -206,7 +206,7 @@ public static class WindowsIpv4Planner
             }
         }
 
-        var hasDefaultSplit = new HashSet<int>();
+        var hasFullDefault = new HashSet<int>();
         var hasVpnSplitDefault = new HashSet<int>();
         foreach (var route in snapshot.Routes)
         {
@@ -226,7 +226,7 @@ public static class WindowsIpv4Planner
             // The first set records up interfaces holding 0/0. The second records those holding
             // either /1 half.
             if (route.PrefixLength == 0 && route.Address == 0)
-                hasDefaultSplit.Add(route.InterfaceOrdinal);
+                hasFullDefault.Add(route.InterfaceOrdinal);
             else if (route.PrefixLength == 1 &&
                      (route.Address == 0 || route.Address == 0x8000_0000u))
             {
@@ -238,7 +238,7 @@ public static class WindowsIpv4Planner
         for (var index = 0; index < snapshot.Interfaces.Count; index++)
         {
             // True when any up interface other than this one holds a full default route.
-            var anotherUpHasFullDefault = hasDefaultSplit.Any(i => i != index);
+            var anotherUpHasFullDefault = hasFullDefault.Any(i => i != index);
             isVirtual[index] = IsLikelyVpnInterface(
                 snapshot.Interfaces[index],
                 hasVpnSplitDefault.Contains(index),
@@ -255,7 +255,7 @@ public static class WindowsIpv4Planner
                 return false;
             }
             // Any local address inside this /30 block rejects the whole snapshot.
-            if (Contains(unchecked((uint)0xAC10_0000), 30, address.Address))
+            if (Contains(0xAC10_0000, 30, address.Address))
                 return false;
             localAddresses.Add(address.Address);
         }
@@ -317,9 +317,9 @@ public static class WindowsIpv4Planner
             var network = (uint)begin;
 
             if (Contains(0x0000_0000, 8, network) ||
-                Contains(unchecked((uint)0xE000_0000), 4, network) ||
-                Contains(unchecked((uint)0xF000_0000), 4, network) ||
-                Contains(unchecked((uint)0xAC10_0000), 30, network))
+                Contains(0xE000_0000, 4, network) ||
+                Contains(0xF000_0000, 4, network) ||
+                Contains(0xAC10_0000, 30, network))
             {
                 continue;
             }
@@ -329,15 +329,15 @@ public static class WindowsIpv4Planner
             // used. If there is none, the slice gets no egress.
             if (Contains(0x7F00_0000, 8, network))
             {
-                var loopback = FindBestRoute(
+                var loopbackRouteIndex = FindBestRoute(
                     snapshot,
                     isVirtual,
                     network,
                     physicalOnly: false);
-                if (loopback >= 0 &&
-                    snapshot.Interfaces[snapshot.Routes[loopback].InterfaceOrdinal].IsLoopback)
+                if (loopbackRouteIndex >= 0 &&
+                    snapshot.Interfaces[snapshot.Routes[loopbackRouteIndex].InterfaceOrdinal].IsLoopback)
                 {
-                    var ordinal = checked((ushort)snapshot.Routes[loopback].InterfaceOrdinal);
+                    var ordinal = checked((ushort)snapshot.Routes[loopbackRouteIndex].InterfaceOrdinal);
                     AppendInterval(normalEgress, begin, end, ordinal);
                     AppendInterval(fastPathEgress, begin, end, ordinal);
                 }
@@ -388,9 +388,9 @@ public static class WindowsIpv4Planner
             // their egress but are not captured.
             if (Contains(0x0000_0000, 8, network) ||
                 Contains(0x7F00_0000, 8, network) ||
-                Contains(unchecked((uint)0xE000_0000), 4, network) ||
-                Contains(unchecked((uint)0xF000_0000), 4, network) ||
-                Contains(unchecked((uint)0xAC10_0000), 30, network) ||
+                Contains(0xE000_0000, 4, network) ||
+                Contains(0xF000_0000, 4, network) ||
+                Contains(0xAC10_0000, 30, network) ||
                 network == UInt32.MaxValue ||
                 localAddresses.Contains(network) ||
                 activeHostAddresses.Contains(network) ||
@@ -406,7 +406,7 @@ public static class WindowsIpv4Planner
             AppendCaptureInterval(captureIntervals, begin, end, minPrefix);
         }
 
-        var forcedEgress = new List<Ipv4EgressRoute>();
+        var normalEgressRoutes = new List<Ipv4EgressRoute>();
         foreach (var interval in normalEgress)
         {
             if (!CoverRange(
@@ -414,7 +414,7 @@ public static class WindowsIpv4Planner
                 interval.End,
                 0,
                 MaxEgressPrefixes,
-                forcedEgress,
+                normalEgressRoutes,
                 (network, length) => new Ipv4EgressRoute(
                     new Ipv4Prefix(network, length),
                     interval.Ordinal)))
@@ -458,7 +458,7 @@ public static class WindowsIpv4Planner
             }
         }
 
-        if (forcedEgress.Count == 0 || captures.Count == 0)
+        if (normalEgressRoutes.Count == 0 || captures.Count == 0)
         {
             failureCode = 4;
             return false;
@@ -466,7 +466,7 @@ public static class WindowsIpv4Planner
 
         // Every non-loopback interface used for egress must hold a preferred address that is not
         // skipped as a source; otherwise the plan fails with 6.
-        foreach (var ordinal in forcedEgress.Select(r => r.InterfaceOrdinal)
+        foreach (var ordinal in normalEgressRoutes.Select(r => r.InterfaceOrdinal)
             .Concat(fastPathEgressRoutes.Select(r => r.InterfaceOrdinal))
             .Distinct())
         {
@@ -484,7 +484,7 @@ public static class WindowsIpv4Planner
 
         // Sorting gives longest prefixes first, then ascending network, so the output order is
         // deterministic.
-        forcedEgress.Sort((x, y) => ComparePrefix(x.Prefix, y.Prefix));
+        normalEgressRoutes.Sort((x, y) => ComparePrefix(x.Prefix, y.Prefix));
         fastPathEgressRoutes.Sort((x, y) => ComparePrefix(x.Prefix, y.Prefix));
         captures.Sort(ComparePrefix);
         var interfaces = snapshot.Interfaces
@@ -499,7 +499,7 @@ public static class WindowsIpv4Planner
             plan = new Ipv4RoutingPlan(
                 generation,
                 interfaces,
-                forcedEgress,
+                normalEgressRoutes,
                 captures,
                 fastPathEgressRoutes);
             failureCode = 0;
@@ -648,7 +648,7 @@ public static class WindowsIpv4Planner
     /// 32 would leave all ones instead of zero.
     /// </summary>
     private static uint PrefixMask(byte length) =>
-        length == 0 ? 0 : unchecked((uint)(uint.MaxValue << (32 - length)));
+        length == 0 ? 0 : uint.MaxValue << (32 - length);
 
     private static bool Contains(uint network, byte prefixLength, uint address) =>
         (address & PrefixMask(prefixLength)) == network;
@@ -696,7 +696,7 @@ public static class WindowsIpv4Planner
                 // leaves them unset. The lookup key is the LUID written at offset 0.
                 Array.Clear(ifRow);
                 BinaryPrimitives.WriteUInt64LittleEndian(ifRow.AsSpan(0, 8), row.InterfaceLuid);
-                if (GetIfEntry2(ifRow) != 0)
+                if (GetIfEntry2(ifRow) != NoError)
                     continue;
 
                 var luid = BinaryPrimitives.ReadUInt64LittleEndian(ifRow.AsSpan(0, 8));
@@ -830,13 +830,11 @@ public static class WindowsIpv4Planner
             if (GetIfTable2(out table) != 0 || table == nint.Zero)
                 return null;
             var count = Marshal.ReadInt32(table);
-            // Must match MibIfRow2Size, because rows are copied at this stride.
-            const int rowSize = 1352;
             var offset = 8;
-            var ifRow = new byte[rowSize];
+            var ifRow = new byte[MibIfRow2Size];
             for (var index = 0; index < count && index < 4096; index++)
             {
-                Marshal.Copy(table + offset + (index * rowSize), ifRow, 0, rowSize);
+                Marshal.Copy(table + offset + (index * MibIfRow2Size), ifRow, 0, MibIfRow2Size);
                 var operStatus = BinaryPrimitives.ReadInt32LittleEndian(ifRow.AsSpan(1156, 4));
                 if (operStatus != 1)
                     continue;
