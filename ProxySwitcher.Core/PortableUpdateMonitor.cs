@@ -377,7 +377,7 @@ public sealed class PortableUpdateMonitor : IPortableUpdateMonitor
                         // Progress arriving after cancellation is ignored, so the cancelled
                         // observation is not overwritten.
                         if (!cancellation.IsCancellationRequested)
-                            TransferProgress(epoch, progress);
+                            OnTransferProgress(epoch, progress);
                     });
             cancellation.Token.ThrowIfCancellationRequested();
             // Verifies again after queueing. Any failure is reported as ManifestInvalid.
@@ -426,7 +426,7 @@ public sealed class PortableUpdateMonitor : IPortableUpdateMonitor
         }
     }
 
-    private void TransferProgress(long epoch, UpdateTransferProgress progress)
+    private void OnTransferProgress(long epoch, UpdateTransferProgress progress)
     {
         lock (sync)
         {
@@ -434,9 +434,9 @@ public sealed class PortableUpdateMonitor : IPortableUpdateMonitor
             // DownloadedBytes must lie in 0..TotalBytes, and the stage may not return from
             // Verifying to Downloading. With length 1000, reports of 400 then 300 keep 400, and a
             // total of 999 is ignored.
-            var declaredManifest = offer is not null && progress.TotalBytes == offer.Length;
+            var totalMatchesOffer = offer is not null && progress.TotalBytes == offer.Length;
             if (disposed || !busy || epoch != progressEpoch || offer is null
-                || !declaredManifest || progress.DownloadedBytes < 0
+                || !totalMatchesOffer || progress.DownloadedBytes < 0
                 || progress.DownloadedBytes > progress.TotalBytes
                 || progress.Stage is not (UpdateStage.Downloading or UpdateStage.Verifying)
                 || (observation.DownloadedBytes is long previous &&

@@ -126,7 +126,7 @@ public static class ReleaseChangelog
 
     public static bool TryResolvePublicVersion(Version channelVersion, out string? publicVersion)
     {
-        var channelEnd = NormalizeThreePart(channelVersion);
+        var channelNorm = NormalizeThreePart(channelVersion);
         IReadOnlyList<ReleaseChangelogEntry> localRemote;
         // Only the reference is read under the lock. The loop can run unlocked because the array
         // it points to is never changed.
@@ -135,7 +135,7 @@ public static class ReleaseChangelog
         // GetDisplayEntries.
         foreach (var entry in localRemote)
         {
-            if (EffectiveChannelVersion(entry) == channelEnd)
+            if (EffectiveChannelVersion(entry) == channelNorm)
             {
                 publicVersion = entry.Version;
                 return true;
@@ -143,7 +143,7 @@ public static class ReleaseChangelog
         }
         foreach (var entry in Entries)
         {
-            if (EffectiveChannelVersion(entry) == channelEnd)
+            if (EffectiveChannelVersion(entry) == channelNorm)
             {
                 publicVersion = entry.Version;
                 return true;
@@ -173,7 +173,7 @@ public static class ReleaseChangelog
     {
         // currentVersion must not be null. Reading its parts throws NullReferenceException.
         var installedNorm = NormalizeThreePart(currentVersion!);
-        var availableNorm = availableVersion is null ? (Version?)null : NormalizeThreePart(availableVersion);
+        var availableNorm = availableVersion is null ? null : NormalizeThreePart(availableVersion);
         // An offer counts only when it is strictly newer than the installed version. Offering the
         // same or an older version marks nothing as new.
         var hasNewerOffer = availableNorm is not null && availableNorm > installedNorm;
@@ -221,7 +221,7 @@ public static class ReleaseChangelog
                 kvp.Value.Version,
                 kvp.Value.Subtitle,
                 IsInstalledVersion: kvp.Key == installedNorm
-                              || (!directMatchExists && Version.TryParse(kvp.Value.Version, out var pinEnd) && NormalizeThreePart(pinEnd) == installedNorm),
+                              || (!directMatchExists && Version.TryParse(kvp.Value.Version, out var parsedVersion) && NormalizeThreePart(parsedVersion) == installedNorm),
                 IsAvailableUpdate: hasNewerOffer && kvp.Key == availableNorm,
                 kvp.Value.Sections))
             .ToArray();
@@ -237,7 +237,7 @@ public static class ReleaseChangelog
         {
             schemaVersion = 2,
             product = "ProxySwitcher",
-            channel = "g2",
+            channel = ZipUpdateChannel.ChannelName,
             publishedUtc = publishedUtc.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             entries = source.Select(entry => new
             {
@@ -247,7 +247,7 @@ public static class ReleaseChangelog
                 sections = entry.Sections.Select(section => new
                 {
                     title = section.Title,
-                    items = (IReadOnlyList<string>)section.Items
+                    items = section.Items
                 }).ToArray()
             }).ToArray()
         };
@@ -267,29 +267,29 @@ public static class ReleaseChangelog
         {
             schemaVersion = 1,
             product = "ProxySwitcher",
-            channel = "g2",
+            channel = ZipUpdateChannel.ChannelName,
             publishedUtc = publishedUtc.ToUniversalTime().ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture),
             entries = source.Select(entry =>
             {
-                var pin = EffectiveChannelVersion(entry).ToString(3);
+                var channelVersion = EffectiveChannelVersion(entry).ToString(3);
                 // If the public version differs from the channel version, it survives only in the
                 // subtitle. For example, "1.0.2" pinned to 1.1.4 gets the prefix, while "0.8.0" on
                 // 0.8.0 keeps its subtitle as is.
-                var official = entry.Version != pin
+                var subtitle = entry.Version != channelVersion
                     ? $"Переход на выпуск {entry.Version}: {entry.Subtitle}"
                     : entry.Subtitle;
                 // The parser accepts subtitles of at most 300 characters. The added prefix could
                 // push a subtitle past that, so it is cut to 295.
-                if (official.Length > 295) official = official[..295];
+                if (subtitle.Length > 295) subtitle = subtitle[..295];
 
                 return new
                 {
-                    version = pin,
-                    subtitle = official,
+                    version = channelVersion,
+                    subtitle = subtitle,
                     sections = entry.Sections.Select(section => new
                     {
                         title = section.Title,
-                        items = (IReadOnlyList<string>)section.Items
+                        items = section.Items
                     }).ToArray()
                 };
             }).ToArray()
@@ -331,7 +331,7 @@ public static class ReleaseChangelog
         ZipReleaseManifest.RequireProperties(root, "schemaVersion", "product", "channel", "publishedUtc", "entries");
         if (!root.GetProperty("schemaVersion").TryGetInt32(out var schemaVersion) || schemaVersion is not (1 or 2)
             || ZipReleaseManifest.Text(root, "product", 32) != "ProxySwitcher"
-            || ZipReleaseManifest.Text(root, "channel", 32) != "g2")
+            || ZipReleaseManifest.Text(root, "channel", 32) != ZipUpdateChannel.ChannelName)
         {
             throw new InvalidDataException("Недопустимый заголовок списка изменений.");
         }
@@ -348,7 +348,7 @@ public static class ReleaseChangelog
         var seenVersions = new System.Collections.Generic.HashSet<string>(StringComparer.Ordinal);
         // Only the first entry in file order gets the flag. Array position decides this, not
         // version order.
-        var latestEnabled = true;
+        var isCurrent = true;
         foreach (var raw in rawEntries.EnumerateArray())
         {
             string version;
@@ -404,8 +404,8 @@ public static class ReleaseChangelog
                 }
                 sections.Add(new ReleaseChangelogSection(title, items.AsReadOnly()));
             }
-            entries.Add(new ReleaseChangelogEntry(version, subtitle, latestEnabled, sections.AsReadOnly(), channelVersion));
-            latestEnabled = false;
+            entries.Add(new ReleaseChangelogEntry(version, subtitle, isCurrent, sections.AsReadOnly(), channelVersion));
+            isCurrent = false;
         }
         return entries.AsReadOnly();
     }
@@ -422,13 +422,7 @@ public static class ReleaseChangelog
         CancellationToken cancellationToken = default)
     {
         var url = changelogUri ?? new Uri(DefaultChangelogUrl);
-        var publisherKey = publisherPublicKeyPem ??
-            """
-            -----BEGIN PUBLIC KEY-----
-            MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEtVyA5rkFD+QlyMwYQ9iSroG2Z/IY
-            m+aVdkSr/3CTfQCqUWSQ9JMYzHuWgP+y0P+mAjuwi/uP9ndY4i90pol8+A==
-            -----END PUBLIC KEY-----
-            """;
+        var publisherKey = publisherPublicKeyPem ?? UpdateChannel.PublisherPublicKeyPem;
 
         // A non-HTTPS address returns false before any request is made.
         if (url.Scheme != Uri.UriSchemeHttps)
@@ -469,8 +463,8 @@ public static class ReleaseChangelog
             // match, and ReadBoundedAsync still enforces the limit.
             if (response.Content.Headers.ContentLength is > MaximumChangelogBytes) return false;
 
-            using var response_stream = await response.Content.ReadAsStreamAsync(linked.Token).ConfigureAwait(false);
-            var bytes = await UpdateClient.ReadBoundedAsync(response_stream, MaximumChangelogBytes, linked.Token).ConfigureAwait(false);
+            using var responseStream = await response.Content.ReadAsStreamAsync(linked.Token).ConfigureAwait(false);
+            var bytes = await UpdateClient.ReadBoundedAsync(responseStream, MaximumChangelogBytes, linked.Token).ConfigureAwait(false);
             UpdateRemoteEntries(VerifySignedEnvelope(bytes, publisherKey));
             return true;
         }

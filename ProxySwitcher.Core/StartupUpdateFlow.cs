@@ -51,8 +51,7 @@ public static class StartupUpdateFlow
             token.ThrowIfCancellationRequested();
             host.Observe(new StartupUpdateState(
                 StartupUpdatePhase.Preparing, offer));
-            var reports = new Reports(host, offer);
-            await host.PrepareAsync(offer, reports, token);
+            await host.PrepareAsync(offer, new ThrottledPreparationProgress(host, offer), token);
             host.Observe(new StartupUpdateState(
                 StartupUpdatePhase.OpeningStatus, offer));
             // Set before the call so that a failure inside OpenStatusAsync still aborts the status
@@ -128,14 +127,14 @@ public static class StartupUpdateFlow
         }
     }
 
-    private sealed class Reports : IProgress<ZipPreparationProgress>
+    private sealed class ThrottledPreparationProgress : IProgress<ZipPreparationProgress>
     {
         private readonly IStartupUpdateHost host;
         private readonly QueuedUpdateInspection offer;
         private long last;
         private ZipPreparationStage? previous;
 
-        public Reports(IStartupUpdateHost host, QueuedUpdateInspection offer)
+        public ThrottledPreparationProgress(IStartupUpdateHost host, QueuedUpdateInspection offer)
         {
             this.host = host;
             this.offer = offer;

@@ -34,6 +34,6 @@ public sealed record UpdateObservation(UpdateStatus Status, string Message, Vers
         DownloadedBytes is { } downloaded && TotalBytes is { } total && total > 0 && downloaded >= 0 && downloaded <= total
             ? Stage == UpdateStage.ReadyToRestart && Status == UpdateStatus.Ready && downloaded == total
                 ? 100
-                : (int)Math.Min(99m, (decimal)downloaded * 100m / total)
+                : (int)Math.Min(99m, downloaded * 100m / total)
             : null;
 }
