@@ -413,7 +413,7 @@ internal sealed class ConnectGateway : IAsyncDisposable
             throw new ArgumentException("SOCKS4 не поддерживает IPv6.");
         byte[] request = [4, 1, (byte)(port >> 8), (byte)port,
             .. named ? [0, 0, 0, 1] : ip.GetAddressBytes(), .. Encoding.UTF8.GetBytes(username), 0,
-            .. named ? [.. Encoding.ASCII.GetBytes(host), (byte)0] : Array.Empty<byte>()];
+            .. named ? [.. Encoding.ASCII.GetBytes(host), 0] : Array.Empty<byte>()];
         await stream.WriteAsync(request, token).ConfigureAwait(false);
         mark("proxy.socks4.response");
         var reply = new byte[8];

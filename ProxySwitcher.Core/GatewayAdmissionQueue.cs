@@ -7,16 +7,16 @@ internal static class GatewayAdmissionQueue
     {
         // One linked token ends the wait on request or session cancellation or when the timeout
         // elapses; the cause is recorded, then rethrown.
-        using var queue = CancellationTokenSource.CreateLinkedTokenSource(request, session);
-        queue.CancelAfter(timeout);
-        try { await admission.WaitAsync(queue.Token); }
+        using var budget = CancellationTokenSource.CreateLinkedTokenSource(request, session);
+        budget.CancelAfter(timeout);
+        try { await admission.WaitAsync(budget.Token); }
         catch (OperationCanceledException)
         {
             if (trace is not null)
             {
                 trace.Outcome = GatewayLocalOutcome.QueueCancelled;
                 trace.Cancellation =
-                    GatewayLocalTrace.ObserveCancellation(session, request, queue.Token);
+                    GatewayLocalTrace.ObserveCancellation(session, request, budget.Token);
             }
             throw;
         }

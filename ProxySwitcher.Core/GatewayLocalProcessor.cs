@@ -10,7 +10,7 @@ internal static class GatewayLocalProcessor
     internal static async Task ServeAsync(Stream local, string expectedAuthorization,
         GatewayLocalTrace trace, Func<string, GatewayLocalTrace, CancellationToken, Task<Stream>> open,
         CancellationToken session, TimeSpan headerBudget, Action<GatewayLocalEnd> emit,
-        Action<Exception>? legacyException = null)
+        Action<Exception>? reportException = null)
     {
         Exception? observed = null;
         // The header budget covers only reading the header; every later step uses the session
@@ -141,10 +141,10 @@ internal static class GatewayLocalProcessor
                 trace.Cancellation = GatewayLocalTrace.ObserveCancellation(session, session,
                     trace.Stage == GatewayLocalStage.Header
                         ? headerTimeout.Token : default);
-            // The legacy sink is skipped for target rejections and during session shutdown, and
+            // The exception sink is skipped for target rejections and during session shutdown, and
             // its own exceptions are swallowed.
             if (!(exception is ProxyTargetException) && !session.IsCancellationRequested)
-                try { legacyException?.Invoke(exception); } catch { /* compatibility sink */ }
+                try { reportException?.Invoke(exception); } catch { }
         }
         catch (Exception exception) { observed = exception; throw; } finally
         {

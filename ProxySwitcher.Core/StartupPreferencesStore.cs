@@ -39,19 +39,19 @@ public sealed class StartupPreferencesStore
             missing.Push(current);
         }
         while (missing.Count > 0) policy.CreateDirectory(missing.Pop());
-        using var installationLock = policy.OpenGate(Path.Combine(directory, "startup.lock"));
+        using var gate = policy.OpenGate(Path.Combine(directory, "startup.lock"));
         // Save refuses with IOException whenever the gate file is not empty.
-        if (installationLock.Length != 0) throw new IOException();
+        if (gate.Length != 0) throw new IOException();
         var temp = Path.Combine(
             directory, ".startup-" + Guid.NewGuid().ToString("N") + ".tmp");
-        var completed = false;
+        var tempExists = false;
         try
         {
             using (var stream = policy.CreateNew(temp))
             {
                 // Set once the temp file exists, so the finally block removes it if the write or
                 // the move fails.
-                completed = true;
+                tempExists = true;
                 // Writes {"schema":1,"enabled":true} or false.
                 stream.Write(JsonSerializer.SerializeToUtf8Bytes(
                     new { schema = 1, enabled }));
@@ -61,11 +61,11 @@ public sealed class StartupPreferencesStore
             }
             policy.Move(temp, path, true, false);
             // After the move the temp name no longer exists, so there is nothing to delete.
-            completed = false;
+            tempExists = false;
         }
         finally
         {
-            if (completed)
+            if (tempExists)
                 try { policy.DeleteFile(temp); } catch { }
         }
     }
