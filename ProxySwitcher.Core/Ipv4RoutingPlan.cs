@@ -47,13 +47,13 @@ public sealed class Ipv4RoutingPlan
     {
         // Taking one item past each limit detects oversized input without enumerating the whole
         // source.
-        var items=interfaces.Take(65).ToArray();
-        var routes=egress.Take(1025).ToArray();
+        var items=interfaces.Take(WindowsIpv4Planner.MaxInterfaces + 1).ToArray();
+        var routes=egress.Take(WindowsIpv4Planner.MaxEgressPrefixes + 1).ToArray();
         // Without a separate physical table, the physical table is the same array as the egress
         // table.
-        var physical=physicalEgress==null?routes:physicalEgress.Take(1025).ToArray();
-        var protectedCapture=capture.Take(8193).ToArray();
-        if(generation==0 || items.Length<1 || items.Length>64 || routes.Length<1 || routes.Length>1024 || physical.Length<1 || physical.Length>1024 || protectedCapture.Length<1 || protectedCapture.Length>8192)
+        var physical=physicalEgress==null?routes:physicalEgress.Take(WindowsIpv4Planner.MaxEgressPrefixes + 1).ToArray();
+        var protectedCapture=capture.Take(WindowsIpv4Planner.MaxCapturePrefixes + 1).ToArray();
+        if(generation==0 || items.Length<1 || items.Length>WindowsIpv4Planner.MaxInterfaces || routes.Length<1 || routes.Length>WindowsIpv4Planner.MaxEgressPrefixes || physical.Length<1 || physical.Length>WindowsIpv4Planner.MaxEgressPrefixes || protectedCapture.Length<1 || protectedCapture.Length>WindowsIpv4Planner.MaxCapturePrefixes)
             throw Ipv4Prefix.Invalid();
         // Throwing on invalid data makes a lone surrogate in an alias raise
         // EncoderFallbackException, which is rejected below.

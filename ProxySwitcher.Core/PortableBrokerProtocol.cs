@@ -75,18 +75,18 @@ public static class PortableBrokerProtocol
         writer.Write(flags);
         writer.Write(Encoding.ASCII.GetBytes(gatewayToken));
         writer.Write(Encoding.ASCII.GetBytes(apiToken));
-        Text(writer, host, 253);
-        Text(writer, path, 4096);
+        WriteText(writer, host, 253);
+        WriteText(writer, path, 4096);
         writer.Write((ushort)apps.Count);
-        foreach (var application in apps) Text(writer, application, 4096);
+        foreach (var application in apps) WriteText(writer, application, 4096);
         writer.Write((ushort)domains.Count);
-        foreach (var domain in domains) Text(writer, domain, 253);
+        foreach (var domain in domains) WriteText(writer, domain, 253);
         // The preset block is written only when flag 16 is set. DecodeStart then requires between
         // 1 and 32 entries, so an empty block is never sent.
         if (presets.Count > 0)
         {
             writer.Write((ushort)presets.Count);
-            foreach (var preset in presets) Text(writer, preset, 64);
+            foreach (var preset in presets) WriteText(writer, preset, 64);
         }
         writer.Flush();
         // The size is checked after serialization because the texts' UTF-8 lengths are known only
@@ -163,9 +163,9 @@ public static class PortableBrokerProtocol
         using var stream = new MemoryStream();
         using var writer = new BinaryWriter(stream, Utf8, true);
         writer.Write((byte)1);
-        Text(writer, path, 4096);
+        WriteText(writer, path, 4096);
         writer.Write((ushort)presets.Count);
-        foreach (var preset in presets) Text(writer, preset, 64);
+        foreach (var preset in presets) WriteText(writer, preset, 64);
         writer.Flush();
         if (stream.Length > MaximumPayload) throw Invalid();
         return stream.ToArray();
@@ -195,7 +195,7 @@ public static class PortableBrokerProtocol
         // Version 1 is kept whenever it can say everything. Version 2 is used only when an
         // interface is virtual or the physical egress list differs from Egress, because only
         // version 2 carries those.
-        var requiresVersionTwo = plan.Interfaces.Any(static interface_ => interface_.IsVirtual) ||
+        var requiresVersionTwo = plan.Interfaces.Any(static routingInterface => routingInterface.IsVirtual) ||
                                  !plan.PhysicalEgress.SequenceEqual(plan.Egress);
         void WritePrefix(BinaryWriter w, Ipv4Prefix prefix, ushort ordinal)
         {
@@ -215,14 +215,14 @@ public static class PortableBrokerProtocol
         writer.Write((uint)plan.Egress.Count);
         writer.Write((uint)plan.Capture.Count);
         if (requiresVersionTwo) writer.Write((uint)plan.PhysicalEgress.Count);
-        foreach (var interface_ in plan.Interfaces)
+        foreach (var routingInterface in plan.Interfaces)
         {
-            writer.Write(interface_.Luid);
-            writer.Write(interface_.Index);
-            var alias = Utf8.GetBytes(interface_.Alias);
+            writer.Write(routingInterface.Luid);
+            writer.Write(routingInterface.Index);
+            var alias = Utf8.GetBytes(routingInterface.Alias);
             writer.Write((ushort)alias.Length);
             writer.Write(alias);
-            if (requiresVersionTwo) writer.Write((byte)(interface_.IsVirtual ? 1 : 0));
+            if (requiresVersionTwo) writer.Write((byte)(routingInterface.IsVirtual ? 1 : 0));
         }
         foreach (var route in plan.Egress) WritePrefix(writer, route.Prefix, route.InterfaceOrdinal);
         // Capture prefixes have no interface, so their ordinal is always 0. The decoder rejects
@@ -249,8 +249,8 @@ public static class PortableBrokerProtocol
         var captureCount = BinaryPrimitives.ReadUInt32LittleEndian(bytes[20..]);
         var physicalEgressCount = version == 2 ? BinaryPrimitives.ReadUInt32LittleEndian(bytes[24..]) : 0U;
         if (interfaceCount < 1 || interfaceCount > ushort.MaxValue || egressCount < 1 ||
-            egressCount > 1024 || captureCount < 1 || captureCount > 8192 ||
-            (version == 2 && (physicalEgressCount < 1 || physicalEgressCount > 1024))) throw Invalid();
+            egressCount > WindowsIpv4Planner.MaxEgressPrefixes || captureCount < 1 || captureCount > WindowsIpv4Planner.MaxCapturePrefixes ||
+            (version == 2 && (physicalEgressCount < 1 || physicalEgressCount > WindowsIpv4Planner.MaxEgressPrefixes))) throw Invalid();
         var cursor = version == 2 ? 28 : 24;
         var interfaces = new List<Ipv4RoutingInterface>((int)interfaceCount);
         var egress = new List<Ipv4EgressRoute>((int)egressCount);
@@ -326,7 +326,7 @@ public static class PortableBrokerProtocol
     /// The limit is counted in UTF-8 bytes, not characters. Control characters are refused here
     /// because ReadText would reject them on the other side.
     /// </summary>
-    private static void Text(BinaryWriter writer, string text, int maximum)
+    private static void WriteText(BinaryWriter writer, string text, int maximum)
     { var bytes = Utf8.GetBytes(text); if (bytes.Length > maximum || text.Any(char.IsControl)) throw new ArgumentException("Правило превышает допустимую длину для сетевого компонента."); writer.Write((ushort)bytes.Length); writer.Write(bytes); }
     /// <summary>
     /// Exactly 64 characters, lowercase hex only. Uppercase digits are rejected.

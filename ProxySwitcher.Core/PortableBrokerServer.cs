@@ -167,7 +167,7 @@ internal sealed class PortableBrokerServer
         var plan = Replan(out var failure);
         if (plan is null)
         {
-            Send(PortableBrokerProtocol.NetworkPreparationFailure, id, Encode(failure!));
+            Send(PortableBrokerProtocol.NetworkPreparationFailure, id, EncodePreparationFailure(failure!));
             return;
         }
         if (live && OperatingSystem.IsWindows())
@@ -175,7 +175,7 @@ internal sealed class PortableBrokerServer
             try { monitor = new RouteMonitor((reason, type) => _ = NetworkChangedAsync(reason, type)); }
             catch (Win32Exception error)
             {
-                Send(PortableBrokerProtocol.NetworkPreparationFailure, id, Encode(new(
+                Send(PortableBrokerProtocol.NetworkPreparationFailure, id, EncodePreparationFailure(new(
                     NetworkPreparationStage.SessionArm, NetworkPreparationStatusKind.Win32, (uint)error.NativeErrorCode)));
                 return;
             }
@@ -220,9 +220,9 @@ internal sealed class PortableBrokerServer
             }
             Disarm();
             Send(PortableBrokerProtocol.RoutingInvalidated, 0, plan is null
-                ? Notice(RoutingInvalidationReason.ProofMismatch, RoutingInvalidationOrigin.Replan,
+                ? EncodeNotice(RoutingInvalidationReason.ProofMismatch, RoutingInvalidationOrigin.Replan,
                     100 + (uint)failure!.Stage, failure.StatusKind, failure.Status, current.Generation, 0)
-                : Notice(reason, RoutingInvalidationOrigin.ChangeNotification, 0, NetworkPreparationStatusKind.None, 0,
+                : EncodeNotice(reason, RoutingInvalidationOrigin.ChangeNotification, 0, NetworkPreparationStatusKind.None, 0,
                     current.Generation, notificationType));
         }
         finally { gate.Release(); }
@@ -265,7 +265,7 @@ internal sealed class PortableBrokerServer
     }
 
     /// <summary>The 16-byte frame 24 that NetworkPreparationFailure.Decode reads.</summary>
-    private static byte[] Encode(NetworkPreparationFailure failure)
+    private static byte[] EncodePreparationFailure(NetworkPreparationFailure failure)
     {
         var bytes = new byte[16];
         BinaryPrimitives.WriteUInt32LittleEndian(bytes, 1);
@@ -279,7 +279,7 @@ internal sealed class PortableBrokerServer
     /// The 80-byte notice that RoutingInvalidationNotice decodes, with the armed generation
     /// (presence 64) and, for a change notification, its trigger (presence 32).
     /// </summary>
-    private static byte[] Notice(RoutingInvalidationReason reason, RoutingInvalidationOrigin origin, uint proof,
+    private static byte[] EncodeNotice(RoutingInvalidationReason reason, RoutingInvalidationOrigin origin, uint proof,
         NetworkPreparationStatusKind kind, uint status, ulong generation, uint notificationType)
     {
         var bytes = new byte[80];

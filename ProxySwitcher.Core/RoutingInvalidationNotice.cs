@@ -18,19 +18,19 @@ public sealed class RoutingInvalidationNotice
     /// The 80-byte form is little-endian. The uint at offset 0 must be 1. The presence mask at
     /// offset 20 decides which optional field groups hold values.
     /// </summary>
-    private RoutingInvalidationNotice(ReadOnlySpan<byte> b)
+    private RoutingInvalidationNotice(ReadOnlySpan<byte> bytes)
     {
-        uint U(ReadOnlySpan<byte> a, int offset) => BinaryPrimitives.ReadUInt32LittleEndian(a[offset..]);
-        uint reason = U(b, 4), origin = U(b, 8), kind = U(b, 12), status = U(b, 16);
-        uint presence = U(b, 20), proof = U(b, 76);
-        ulong generation = BinaryPrimitives.ReadUInt64LittleEndian(b[24..]);
-        ulong before = BinaryPrimitives.ReadUInt64LittleEndian(b[32..]);
-        ulong failure = BinaryPrimitives.ReadUInt64LittleEndian(b[40..]);
-        uint interfaces = U(b, 48), routes = U(b, 52), addresses = U(b, 56);
-        uint queued = U(b, 60), eventKind = U(b, 64), notify = U(b, 68), flags = U(b, 72);
+        uint ReadUInt32(ReadOnlySpan<byte> source, int offset) => BinaryPrimitives.ReadUInt32LittleEndian(source[offset..]);
+        uint reason = ReadUInt32(bytes, 4), origin = ReadUInt32(bytes, 8), kind = ReadUInt32(bytes, 12), status = ReadUInt32(bytes, 16);
+        uint presence = ReadUInt32(bytes, 20), proof = ReadUInt32(bytes, 76);
+        ulong generation = BinaryPrimitives.ReadUInt64LittleEndian(bytes[24..]);
+        ulong before = BinaryPrimitives.ReadUInt64LittleEndian(bytes[32..]);
+        ulong failure = BinaryPrimitives.ReadUInt64LittleEndian(bytes[40..]);
+        uint interfaces = ReadUInt32(bytes, 48), routes = ReadUInt32(bytes, 52), addresses = ReadUInt32(bytes, 56);
+        uint queued = ReadUInt32(bytes, 60), eventKind = ReadUInt32(bytes, 64), notify = ReadUInt32(bytes, 68), flags = ReadUInt32(bytes, 72);
         // Kind 0 requires status 0, and any other kind requires a non-zero status. Proof must fall
         // in 0–58 or 101–129. Every violation becomes the same protocol error.
-        if (U(b, 0) != 1 || reason is < 1 or > 5 || origin is < 1 or > 13 ||
+        if (ReadUInt32(bytes, 0) != 1 || reason is < 1 or > 5 || origin is < 1 or > 13 ||
             presence > 127 || proof is > 58 and (< 101 or > 129) || kind > 3 ||
             (kind == 0 ? status != 0 : status == 0) ||
             !ValidStatus(proof, kind, status) || !ValidOrigin(origin, reason, proof))
@@ -38,9 +38,9 @@ public sealed class RoutingInvalidationNotice
         // Each presence bit pairs with its fields: a clear bit means they must be zero, a set bit
         // means they must be in range. Example: presence 3 allows up to 64 interfaces and 2048
         // routes, while addresses must stay 0.
-        if (((presence & 1) == 0 ? interfaces != 0 : interfaces > 64) ||
-            ((presence & 2) == 0 ? routes != 0 : routes > 2048) ||
-            ((presence & 4) == 0 ? addresses != 0 : addresses > 256) ||
+        if (((presence & 1) == 0 ? interfaces != 0 : interfaces > WindowsIpv4Planner.MaxInterfaces) ||
+            ((presence & 2) == 0 ? routes != 0 : routes > WindowsIpv4Planner.MaxRoutes) ||
+            ((presence & 4) == 0 ? addresses != 0 : addresses > WindowsIpv4Planner.MaxLocalAddresses) ||
             ((presence & 8) == 0 ? before != 0 || failure != 0 : before > failure || failure > long.MaxValue) ||
             ((presence & 16) == 0 ? queued != 0 || flags != 0 : queued > 33792 || (flags & 0xFFFFFFC0u) != 0 || (flags & 3) > 2 || (flags & 8) == 0) ||
             ((presence & 32) == 0 ? eventKind != 0 || notify != 0 : eventKind is < 1 or > 3 || notify > 4) ||
@@ -152,21 +152,21 @@ public sealed class RoutingInvalidationNotice
             // Origin and Status are set together by the 80-byte constructor, so Status is never
             // null here.
             if (Origin is { } origin)
-                text += "; RoutingOrigin=" + origin + "; RoutingLastProof=" + V(LastProof) +
+                text += "; RoutingOrigin=" + origin + "; RoutingLastProof=" + Invariant(LastProof) +
                         "; RoutingStatusKind=" + StatusKind + "; RoutingStatus=0x" +
                         Status!.Value.ToString("X8", System.Globalization.CultureInfo.InvariantCulture);
             if (InterfaceCount is not null || RouteCount is not null || AddressCount is not null)
-                text += "; RoutingCounts=" + (InterfaceCount is null ? "unavailable" : V(InterfaceCount.Value))
-                    + "," + (RouteCount is null ? "unavailable" : V(RouteCount.Value))
-                    + "," + (AddressCount is null ? "unavailable" : V(AddressCount.Value));
-            if (SequenceBefore is not null) text += "; RoutingSequence=" + V(SequenceBefore.Value) + "," + V(SequenceAtFailure!.Value);
-            if (QueuedEvents is not null) text += "; RoutingEvents=" + V(QueuedEvents.Value) + "," + V(Flags!.Value);
-            if (EventKind is not null) text += "; RoutingTrigger=" + V(EventKind.Value) + "," + V(NotificationType!.Value);
+                text += "; RoutingCounts=" + (InterfaceCount is null ? "unavailable" : Invariant(InterfaceCount.Value))
+                    + "," + (RouteCount is null ? "unavailable" : Invariant(RouteCount.Value))
+                    + "," + (AddressCount is null ? "unavailable" : Invariant(AddressCount.Value));
+            if (SequenceBefore is not null) text += "; RoutingSequence=" + Invariant(SequenceBefore.Value) + "," + Invariant(SequenceAtFailure!.Value);
+            if (QueuedEvents is not null) text += "; RoutingEvents=" + Invariant(QueuedEvents.Value) + "," + Invariant(Flags!.Value);
+            if (EventKind is not null) text += "; RoutingTrigger=" + Invariant(EventKind.Value) + "," + Invariant(NotificationType!.Value);
             return text;
         }
     }
     /// <summary>
     /// The invariant culture keeps diagnostic numbers independent of the user's locale.
     /// </summary>
-    internal static string V(object value) => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!;
+    internal static string Invariant(object value) => Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)!;
 }

@@ -30,9 +30,9 @@ public interface IPortableEngineBroker
 
 internal static class PortableBrokerReceiver
 {
-    internal static async Task RunAsync(Stream input, Action<PortableBrokerProtocol.Frame> reply, Action<string> line, Action terminal, CancellationToken cancellationToken)
+    internal static async Task RunAsync(Stream input, Action<PortableBrokerProtocol.Frame> onFrame, Action<string> line, Action terminal, CancellationToken cancellationToken)
     {
-        await RunAsync(input, reply, line, _ => terminal(), cancellationToken).ConfigureAwait(false);
+        await RunAsync(input, onFrame, line, _ => terminal(), cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ internal static class PortableBrokerReceiver
     /// </summary>
     internal static async Task RunAsync(
         Stream input,
-        Action<PortableBrokerProtocol.Frame> reply,
+        Action<PortableBrokerProtocol.Frame> onFrame,
         Action<string> line,
         Action<PortableBrokerFailureCode> terminal,
         CancellationToken cancellationToken)
@@ -55,21 +55,22 @@ internal static class PortableBrokerReceiver
             {
                 var frame = await PortableBrokerProtocol.ReadAsync(input, cancellationToken).ConfigureAwait(false);
                 // Type 21 carries helper log text, 1 to 4096 bytes. Types 20 and 22 to 25 go to
-                // reply unchanged.
-                if (frame.Type == 21)
+                // onFrame unchanged.
+                if (frame.Type == PortableBrokerProtocol.Output)
                 {
                     var length = frame.Payload.Length;
                     if (length < 1 || length > 4096)
                         throw PortableBrokerProtocol.Invalid();
                     decoder.Feed(frame.Payload);
                 }
-                else if (frame.Type != 20 && frame.Type is not 22 and not 23 and not 24 and not 25)
+                else if (frame.Type is not (PortableBrokerProtocol.Reply or PortableBrokerProtocol.RoutingInvalidated or PortableBrokerProtocol.NetworkPlan
+                         or PortableBrokerProtocol.NetworkPreparationFailure or PortableBrokerProtocol.NetworkUpdated))
                 {
                     break;
                 }
                 else
                 {
-                    reply(frame);
+                    onFrame(frame);
                 }
             }
 
@@ -234,7 +235,7 @@ internal static class PortableBrokerStartupRace
 
 public static class PortableBrokerStatusText
 {
-    public static string? FailurePriority(
+    public static string? FailureText(
         AppLifetimeBrokerState state,
         bool hasBeenReady,
         string? phase,
