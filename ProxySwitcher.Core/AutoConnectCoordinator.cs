@@ -143,13 +143,13 @@ public sealed class AutoConnectCoordinator : IDisposable
                 }
             }
 
-            using var wait = CancellationTokenSource.CreateLinkedTokenSource(
+            using var networkDeadline = CancellationTokenSource.CreateLinkedTokenSource(
                 cancellation.Token);
-            wait.CancelAfter(networkTimeout);
+            networkDeadline.CancelAfter(networkTimeout);
             Report(AutoConnectPhase.WaitingNetwork, AutoConnectReason.None);
             // Only the time limit counts as NetworkTimeout. Cancelling this coordinator falls
             // through to the outer Cancelled handler.
-            try { await network.WaitAsync(wait.Token); }
+            try { await network.WaitAsync(networkDeadline.Token); }
             catch (OperationCanceledException) when (!cancellation.IsCancellationRequested)
             {
                 Report(AutoConnectPhase.Terminal, AutoConnectReason.NetworkTimeout);

@@ -48,14 +48,14 @@ public sealed class PortableAutoStartManager : IAutoStartManager
                 using var verified = this.environment.AcquireVerifiedLaunchLease();
                 using var mutation = change.HasValue ? this.environment.AcquireMutationLease() : null;
                 var sid = WindowsAutoStartManager.CanonicalSid(this.environment.CurrentSid);
-                var folder = FolderName(this.environment.LauncherPath, sid);
-                using var tasks = this.environment.OpenTasks(folder, sid);
+                var folderName = FolderName(this.environment.LauncherPath, sid);
+                using var tasks = this.environment.OpenTasks(folderName, sid);
                 var current = tasks.ReadFolder();
                 ValidateFolder(current, sid, this.environment.LauncherPath);
                 var existing = current?.Tasks.SingleOrDefault();
-                var writable = this.environment.CanEnable();
+                var canEnable = this.environment.CanEnable();
                 // Only enabling needs CanEnable. Reading and disabling still work without it.
-                if (change == true && !writable)
+                if (change == true && !canEnable)
                     throw new AutoStartUnavailableException(TokenMessage);
                 if (change == true)
                 {
@@ -86,22 +86,22 @@ public sealed class PortableAutoStartManager : IAutoStartManager
                 current = tasks.ReadFolder();
                 ValidateFolder(current, sid, this.environment.LauncherPath);
                 existing = current?.Tasks.SingleOrDefault();
-                var state = existing is not null && TaskEnabled(existing);
+                var enabled = existing is not null && TaskEnabled(existing);
                 // After any change the folder is read back, and the result must match the request.
                 // Disabling also requires the folder itself to be gone, so a leftover empty folder
                 // counts as failure.
-                if (change.HasValue && (state != change.Value || (change == false && current is not null))) throw new IOException();
-                // Without CanEnable, the second value equals the state, so only an existing task
+                if (change.HasValue && (enabled != change.Value || (change == false && current is not null))) throw new IOException();
+                // Without CanEnable, the second value equals the enabled state, so only an existing task
                 // is offered for change.
-                if (!writable)
+                if (!canEnable)
                     return new(
-                        state,
-                        state,
-                        TokenMessage + (state ? " Задача существует; её можно выключить здесь." : " Автозапуск выключен."));
+                        enabled,
+                        enabled,
+                        TokenMessage + (enabled ? " Задача существует; её можно выключить здесь." : " Автозапуск выключен."));
                 return new(
-                    state,
+                    enabled,
                     true,
-                    state
+                    enabled
                         ? "Автозапуск ZIP-копии включён для вашей учётной записи. При входе откроется приложение; Windows может запросить UAC. Прокси подключается вручную."
                         : "Автозапуск ZIP-копии выключен. Приложение запускается вручную.");
             }
@@ -177,13 +177,13 @@ public sealed class PortableAutoStartManager : IAutoStartManager
 
     internal static void ValidateTaskXml(string xml, string sid, string executable)
     {
-        const int maximumBytes = 32 * 1024;
+        const int maximumCharacters = 32 * 1024;
         // This counts characters rather than bytes. The reader applies the same 32768-character
         // cap.
-        if (xml.Length > maximumBytes) throw new IOException();
+        if (xml.Length > maximumCharacters) throw new IOException();
         using var reader = XmlReader.Create(
             new StringReader(xml),
-            new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = maximumBytes });
+            new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = maximumCharacters });
         var document = XDocument.Load(reader);
         var expected = XDocument.Parse(CreateTaskXml(sid, executable));
         XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";

@@ -97,9 +97,9 @@ internal sealed class PortableAutoStartTaskStore : IPortableAutoStartTaskStore, 
         PortableAutoStartManager.ValidateTaskXml((string)definition.XmlText, sid, command);
         dynamic folder = Folder() ?? throw new IOException();
         Remember(folder.RegisterTaskDefinition(
-            "Logon",
+            PortableAutoStartManager.TaskName,
             definition,
-            50,
+            PortableAutoStartManager.RegistrationFlags,
             sid,
             null,
             3,
@@ -109,7 +109,7 @@ internal sealed class PortableAutoStartTaskStore : IPortableAutoStartTaskStore, 
     public void DeleteTask()
     {
         dynamic folder = Folder() ?? throw new IOException();
-        folder.DeleteTask("Logon", 0);
+        folder.DeleteTask(PortableAutoStartManager.TaskName, 0);
     }
 
     public void DeleteEmptyFolder()

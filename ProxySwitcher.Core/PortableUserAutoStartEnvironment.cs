@@ -53,7 +53,7 @@ internal sealed class PortableUserAutoStartEnvironment : IPortableUserAutoStartE
     public IPortableUserAutoStartRegistry OpenRegistry(string valueName)
     {
         if (!OperatingSystem.IsWindows()) throw new PlatformNotSupportedException();
-        return new PortableUserAutoStartScheduler(valueName);
+        return new PortableUserAutoStartRegistry(valueName);
     }
 
     private sealed class CombinedLease : IDisposable

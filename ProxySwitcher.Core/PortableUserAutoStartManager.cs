@@ -107,10 +107,10 @@ public sealed class PortableUserAutoStartManager
                                           snapshot.DisabledByStartupApproved))
                         registry.WriteCommand(expectedCommand);
                     snapshot = ValidateSnapshot(registry.Read(), launcher);
-                    bool exact = snapshot.Registered && !snapshot.DisabledByStartupApproved;
-                    if (change == true && !exact)
+                    bool enabled = snapshot.Registered && !snapshot.DisabledByStartupApproved;
+                    if (change == true && !enabled)
                         throw new IOException();
-                    return new(exact, true, snapshot.Registered, PortableAutoStartError.None);
+                    return new(enabled, true, snapshot.Registered, PortableAutoStartError.None);
                 }
                 finally
                 {

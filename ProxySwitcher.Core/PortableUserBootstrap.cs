@@ -50,7 +50,7 @@ public static class PortableUserBootstrap
             leases.Add(manifestLease);
             // The manifest must be 1 byte to 2 MiB (2,097,152 bytes), so the int cast below cannot
             // overflow.
-            if (manifestLease.Length is < 1 or > 2 * 1024 * 1024)
+            if (manifestLease.Length is < 1 or > ZipReleaseManifest.MaximumManifestBytes)
                 throw new InvalidDataException();
             var raw = new byte[(int)manifestLease.Length];
             manifestLease.ReadExactly(raw);

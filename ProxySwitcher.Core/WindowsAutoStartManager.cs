@@ -70,8 +70,8 @@ public sealed class WindowsAutoStartManager : IAutoStartManager
                     ValidateFolder(scan, installation.Executable);
                     var currentTask = scan?.Tasks.SingleOrDefault(task => task.Name == taskName);
                     // A task that is present but disabled counts as off.
-                    var wasEnabled = currentTask is not null && TaskEnabled(currentTask);
-                    if (change is true && !wasEnabled)
+                    var enabled = currentTask is not null && TaskEnabled(currentTask);
+                    if (change is true && !enabled)
                     {
                         // The folder is re-read after creation, so the checks cover the folder
                         // actually present, not the one just requested.
@@ -94,10 +94,10 @@ public sealed class WindowsAutoStartManager : IAutoStartManager
                     scan = store.ReadFolder();
                     ValidateFolder(scan, installation.Executable);
                     currentTask = scan?.Tasks.SingleOrDefault(task => task.Name == taskName);
-                    wasEnabled = currentTask is not null && TaskEnabled(currentTask);
+                    enabled = currentTask is not null && TaskEnabled(currentTask);
                     // A change that did not take effect becomes the unconfirmed failure state.
-                    if (change.HasValue && wasEnabled != change.Value) throw new IOException();
-                    return new AutoStartState(wasEnabled, true, wasEnabled
+                    if (change.HasValue && enabled != change.Value) throw new IOException();
+                    return new AutoStartState(enabled, true, enabled
                         ? "Автозапуск включён для вашей учётной записи: окно откроется при следующем входе в Windows. Прокси подключается вручную."
                         : "Автозапуск выключен. Приложение запускается вручную.");
                 }
@@ -177,7 +177,7 @@ public sealed class WindowsAutoStartManager : IAutoStartManager
         // The owner must be local Administrators (S-1-5-32-544). The DACL must be present and
         // protected from inheritance.
         if (descriptor.Owner?.Value != "S-1-5-32-544" || (descriptor.ControlFlags & ControlFlags.DiscretionaryAclProtected) == 0 || descriptor.DiscretionaryAcl is null) throw new IOException();
-        var controllers = new HashSet<string>();
+        var fullControlSids = new HashSet<string>();
         foreach (var ace in descriptor.DiscretionaryAcl)
         {
             // Only plain, non-inherited allow ACEs for Local System or Administrators are
@@ -185,11 +185,11 @@ public sealed class WindowsAutoStartManager : IAutoStartManager
             if (ace is not CommonAce common || common.AceQualifier != AceQualifier.AccessAllowed || common.IsCallback || common.AceFlags != 0 || common.SecurityIdentifier.Value is not ("S-1-5-18" or "S-1-5-32-544")) throw new IOException();
             // Full control is either all specific and standard rights (0x1F01FF) or GENERIC_ALL
             // (0x10000000).
-            if ((common.AccessMask & 0x1F01FF) == 0x1F01FF || (common.AccessMask & 0x10000000) != 0) controllers.Add(common.SecurityIdentifier.Value);
+            if ((common.AccessMask & 0x1F01FF) == 0x1F01FF || (common.AccessMask & 0x10000000) != 0) fullControlSids.Add(common.SecurityIdentifier.Value);
         }
         // Both Local System and Administrators must have full control. These are the only SIDs
         // admitted above, so the count is exactly 2.
-        if (controllers.Count != 2) throw new IOException();
+        if (fullControlSids.Count != 2) throw new IOException();
     }
 
     internal static string CreateTaskXml(string sid, string executable)
@@ -215,22 +215,22 @@ public sealed class WindowsAutoStartManager : IAutoStartManager
         if (xml.Length > maxXmlLength) throw new IOException();
         // Drops namespace declarations and sorts attributes and child elements by name, so order
         // does not matter. Leaf elements compare their text.
-        XElement Canonical(XElement element) => new(element.Name, element.Attributes().Where(@as => !@as.IsNamespaceDeclaration).OrderBy(by => by.Name.ToString()).Select(cb => new XAttribute(cb.Name, cb.Value)), element.HasElements ? element.Elements().OrderBy(e => e.Name.ToString(), StringComparer.Ordinal).Select(Canonical) : (object)element.Value);
+        XElement Canonical(XElement element) => new(element.Name, element.Attributes().Where(a => !a.IsNamespaceDeclaration).OrderBy(a => a.Name.ToString()).Select(a => new XAttribute(a.Name, a.Value)), element.HasElements ? element.Elements().OrderBy(e => e.Name.ToString(), StringComparer.Ordinal).Select(Canonical) : element.Value);
         using var reader = new StringReader(xml);
         using var xmlReader = System.Xml.XmlReader.Create(reader, new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = maxXmlLength });
         var doc = XDocument.Load(xmlReader);
         // Expected XML comes from the same generator. Editing CreateTaskXml changes which existing
         // tasks pass.
-        var canonical = XDocument.Parse(CreateTaskXml(sid, executable));
+        var expected = XDocument.Parse(CreateTaskXml(sid, executable));
         // Only normalize Enabled (so a disabled task still matches); every other
         // construct stays fail-closed.
         XNamespace n = "http://schemas.microsoft.com/windows/2004/02/mit/task";
-        var actual = doc.Root?.Element(n + "Settings")?.Element(n + "Enabled");
+        var enabled = doc.Root?.Element(n + "Settings")?.Element(n + "Enabled");
         // A non-boolean value is not a task this app created (our own XML always
         // uses exactly true/false) -- reject it rather than overwrite (fail closed).
-        if (actual?.Value is not ("true" or "false")) throw new IOException();
+        if (enabled?.Value is not ("true" or "false")) throw new IOException();
         // Only this parsed copy changes. The stored task keeps its value.
-        actual.Value = "true";
+        enabled.Value = "true";
         // Only the auto-populated registration metadata (Date/URI/Author) is
         // dropped; everything else stays fail-closed.
         var registration = doc.Root?.Element(n + "RegistrationInfo");
@@ -239,7 +239,7 @@ public sealed class WindowsAutoStartManager : IAutoStartManager
         // An empty plain <Arguments /> is dropped; the rest is compared exactly
         // against the expected definition for the actual executable path.
         foreach (var empty in doc.Descendants(n + "Arguments").Where(e => !e.HasAttributes && !e.HasElements && e.Value.Length == 0).ToArray()) empty.Remove();
-        if (doc.Root is null || !XNode.DeepEquals(Canonical(doc.Root), Canonical(canonical.Root!))) throw new IOException();
+        if (doc.Root is null || !XNode.DeepEquals(Canonical(doc.Root), Canonical(expected.Root!))) throw new IOException();
     }
 
     private static bool TaskEnabled(AutoStartTask task)

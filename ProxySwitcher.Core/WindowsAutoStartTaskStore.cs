@@ -11,7 +11,7 @@ namespace ProxySwitcher.Core;
 [SupportedOSPlatform("windows")]
 internal sealed class WindowsAutoStartTaskStore : IAutoStartTaskStore, IDisposable
 {
-    private readonly object service;
+    private readonly dynamic service;
     private readonly List<object> objects = new();
 
     internal WindowsAutoStartTaskStore()
@@ -20,8 +20,7 @@ internal sealed class WindowsAutoStartTaskStore : IAutoStartTaskStore, IDisposab
         service = Remember(Activator.CreateInstance(type) ?? throw new IOException());
         try
         {
-            dynamic svc = service;
-            svc.Connect();
+            service.Connect();
         }
         catch
         {
@@ -40,12 +39,11 @@ internal sealed class WindowsAutoStartTaskStore : IAutoStartTaskStore, IDisposab
 
     // Null when the folder or its path does not exist. Any other
     // COM failure propagates as an exception.
-    private object? Folder()
+    private dynamic? Folder()
     {
         try
         {
-            dynamic svc = service;
-            return Remember(svc.GetFolder("\\ProxySwitcher-7F27D38E-960A-48F9-93EE-900E638EF744"));
+            return Remember(service.GetFolder(WindowsAutoStartManager.FolderPath));
         }
         catch (COMException ex) when (ex.HResult is unchecked((int)0x80070002) or unchecked((int)0x80070003))
         {
@@ -55,15 +53,14 @@ internal sealed class WindowsAutoStartTaskStore : IAutoStartTaskStore, IDisposab
 
     public AutoStartTaskFolder? ReadFolder()
     {
-        object? folder = Folder();
+        dynamic? folder = Folder();
         if (folder is null)
         {
             return null;
         }
-        dynamic f = folder;
-        string folderDescriptor = f.GetSecurityDescriptor(5);
-        dynamic subfolders = Remember(f.GetFolders(0));
-        dynamic collection = Remember(f.GetTasks(1));
+        string folderDescriptor = folder.GetSecurityDescriptor(5);
+        dynamic subfolders = Remember(folder.GetFolders(0));
+        dynamic collection = Remember(folder.GetTasks(1));
         int count = (int)collection.Count;
         // More than 128 tasks fails before any task is read.
         if (count > 128)
@@ -86,12 +83,12 @@ internal sealed class WindowsAutoStartTaskStore : IAutoStartTaskStore, IDisposab
 
     public void CreateFolder()
     {
-        dynamic root = Remember(((dynamic)service).GetFolder("\\"));
+        dynamic root = Remember(service.GetFolder("\\"));
         try
         {
             // If the folder already exists, its current descriptor stays as it is; this one
             // applies only on creation.
-            Remember(root.CreateFolder("ProxySwitcher-7F27D38E-960A-48F9-93EE-900E638EF744", "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)"));
+            Remember(root.CreateFolder(WindowsAutoStartManager.FolderName, WindowsAutoStartManager.SchedulerSddl));
         }
         catch (COMException ex) when (ex.HResult == unchecked((int)0x800700B7))
         {
@@ -103,8 +100,8 @@ internal sealed class WindowsAutoStartTaskStore : IAutoStartTaskStore, IDisposab
     {
         // The name must start with "Logon-"; the rest is taken as the SID. A shorter name throws
         // from the range.
-        string sid = WindowsAutoStartManager.CanonicalSid(name["Logon-".Length..]);
-        dynamic definition = Remember(((dynamic)service).NewTask(0));
+        string sid = WindowsAutoStartManager.CanonicalSid(name[WindowsAutoStartManager.TaskPrefix.Length..]);
+        dynamic definition = Remember(service.NewTask(0));
         definition.XmlText = xml;
         // Throws if Actions/Exec/Command is missing; only the first Exec is read.
         string command = ReadCommandForRoundtrip(xml);
@@ -116,17 +113,17 @@ internal sealed class WindowsAutoStartTaskStore : IAutoStartTaskStore, IDisposab
         Remember(folder.RegisterTaskDefinition(
             name,
             definition,
-            50,
+            WindowsAutoStartManager.RegistrationFlags,
             sid,
             null,
             3,
-            "O:BAG:BAD:P(A;;FA;;;SY)(A;;FA;;;BA)"));
+            WindowsAutoStartManager.SchedulerSddl));
     }
 
     private static string ReadCommandForRoundtrip(string xml)
     {
         var doc = System.Xml.Linq.XDocument.Parse(xml);
-        var ns = (System.Xml.Linq.XNamespace)"http://schemas.microsoft.com/windows/2004/02/mit/task";
+        System.Xml.Linq.XNamespace ns = "http://schemas.microsoft.com/windows/2004/02/mit/task";
         return doc.Root!.Element(ns + "Actions")!.Element(ns + "Exec")!.Element(ns + "Command")!.Value;
     }
 

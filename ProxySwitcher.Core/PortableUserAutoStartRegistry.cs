@@ -14,10 +14,10 @@ internal sealed record PortableAutoStartRegistryEntry(
 /// closes its own keys.
 /// </summary>
 [SupportedOSPlatform("windows")]
-internal sealed class PortableUserAutoStartScheduler : IPortableUserAutoStartRegistry, IDisposable
+internal sealed class PortableUserAutoStartRegistry : IPortableUserAutoStartRegistry, IDisposable
 {
     private string valueName;
-    public PortableUserAutoStartScheduler(string valueName) { this.valueName = valueName; }
+    public PortableUserAutoStartRegistry(string valueName) { this.valueName = valueName; }
     public PortableAutoStartRegistryEntry Read()
     {
         bool exists = false;
@@ -32,12 +32,12 @@ internal sealed class PortableUserAutoStartScheduler : IPortableUserAutoStartReg
                     command = run.GetValue(valueName, null, RegistryValueOptions.DoNotExpandEnvironmentNames) as string;
             }
         byte[]? approved = null;
-        using var stored = Registry.CurrentUser.OpenSubKey(
+        using var startupApproved = Registry.CurrentUser.OpenSubKey(
             PortableUserAutoStartManager.StartupApprovedSubKeyPath, false);
         // A StartupApproved value of any kind other than binary is treated as absent.
-        if (stored is not null && stored.GetValueNames().Contains(valueName, StringComparer.OrdinalIgnoreCase) &&
-            stored.GetValueKind(valueName) == RegistryValueKind.Binary)
-            approved = stored.GetValue(valueName) as byte[];
+        if (startupApproved is not null && startupApproved.GetValueNames().Contains(valueName, StringComparer.OrdinalIgnoreCase) &&
+            startupApproved.GetValueKind(valueName) == RegistryValueKind.Binary)
+            approved = startupApproved.GetValue(valueName) as byte[];
         return new(exists, command, approved);
     }
     public void WriteCommand(string command)
