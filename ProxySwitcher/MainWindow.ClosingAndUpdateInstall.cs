@@ -64,9 +64,9 @@ public partial class MainWindow : Window
 
     private async void InstallUpdate_Click(object sender, RoutedEventArgs e)
     {
-        if (_updateAction || _updates is null || !CanInstallUpdate()) return;
+        if (_installingUpdate || _updates is null || !CanInstallUpdate()) return;
         _updateNotice = null;
-        _updateAction = true;
+        _installingUpdate = true;
         RefreshUpdateControls();
         VerifiedUpdatePackage? package = null;
         try
@@ -107,7 +107,7 @@ public partial class MainWindow : Window
         finally
         {
             package?.Dispose();
-            _updateAction = false;
+            _installingUpdate = false;
             if (!_closing && !_disposed) RefreshUpdateControls();
         }
     }

@@ -112,10 +112,10 @@ public partial class MainWindow
 
         // With always-minimize saved, closing must hide without consulting the choice callback, so
         // the counter must not move.
-        var restoredChoices = isolatedChoices;
+        var choicesBefore = isolatedChoices;
         window.ShowFromTray();
         window.Close();
-        if (window.IsVisible || isolatedChoices != restoredChoices || isolatedStops != 0) throw new InvalidOperationException("Сохранённый always снова запросил выбор.");
+        if (window.IsVisible || isolatedChoices != choicesBefore || isolatedStops != 0) throw new InvalidOperationException("Сохранённый always снова запросил выбор.");
 
         var nextIsolatedStops = 0;
         var nextWindow = new MainWindow(false, () =>
@@ -382,8 +382,8 @@ public partial class MainWindow
             CountryInput.Text = country.RussianName;
             // The inner editable TextBox is set as well so the visible text matches the committed
             // country name.
-            if (CountryInput.Template.FindName("PART_EditableTextBox", CountryInput) is TextBox text)
-                text.Text = country.RussianName;
+            if (CountryInput.Template.FindName("PART_EditableTextBox", CountryInput) is TextBox editableTextBox)
+                editableTextBox.Text = country.RussianName;
         }
         finally
         {

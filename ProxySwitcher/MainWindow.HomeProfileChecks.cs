@@ -44,8 +44,8 @@ public partial class MainWindow
         window.CountryInput.ApplyTemplate();
         // The editable ComboBox has no public text editor, so typing is simulated on the
         // template's PART_EditableTextBox; the reference goes stale and is looked up again after
-        // each save (77) and after returning to the page (212).
-        var storedText = (TextBox)window.CountryInput.Template.FindName("PART_EditableTextBox", window.CountryInput);
+        // each save and after returning to the page.
+        var countryEditor = (TextBox)window.CountryInput.Template.FindName("PART_EditableTextBox", window.CountryInput);
         // The queries cover an English prefix, a Russian prefix, an exact code and a lowercase
         // English prefix, with the code each must resolve to.
         var expectations = new[] { ("united", "GB"), ("Герман", "DE"), ("NL", "NL"), ("germ", "DE") };
@@ -55,7 +55,7 @@ public partial class MainWindow
             // Snapshot of the saved file before the query, so the check after selection can prove
             // that searching and picking changed nothing on disk.
             var bytes = File.ReadAllBytes(Path.Combine(store.DirectoryPath, "profiles.json"));
-            storedText.Text = text;
+            countryEditor.Text = text;
             // Filtering runs through the dispatcher, so the view is read only after pending
             // background work drains.
             await Dispatcher.Yield(DispatcherPriority.Background);
@@ -87,9 +87,9 @@ public partial class MainWindow
             // form must be dirty, and profiles.json must be byte-identical; choosing a country
             // must not save.
             if (selectedCountry == null || selectedCountry.Code != expected || window.CountryInput.Text != target.RussianName ||
-                storedText.Text != target.RussianName || !window._dirty ||
+                countryEditor.Text != target.RussianName || !window._dirty ||
                 !bytes.SequenceEqual(File.ReadAllBytes(Path.Combine(store.DirectoryPath, "profiles.json"))))
-                throw new InvalidOperationException($"Выбор пункта после поиска не согласован: query={text}; selected={(window.CountryInput.SelectedItem as CountryInfo)?.Code}; text={window.CountryInput.Text}; editor={storedText.Text}; dirty={window._dirty}; item={targetItem.IsSelected}; items={window.CountryInput.Items.Count}.");
+                throw new InvalidOperationException($"Выбор пункта после поиска не согласован: query={text}; selected={(window.CountryInput.SelectedItem as CountryInfo)?.Code}; text={window.CountryInput.Text}; editor={countryEditor.Text}; dirty={window._dirty}; item={targetItem.IsSelected}; items={window.CountryInput.Items.Count}.");
 
             window.SaveProfileButton.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
             // Saving must persist the code, clear _dirty, and keep the displayed name; the last
@@ -98,9 +98,9 @@ public partial class MainWindow
                 window.ReadCountryCode() != expected || window.CountryInput.Text != target.RussianName)
                 throw new InvalidOperationException("Поиск → выбор → сохранение → загрузка не сохранили страну: " + text);
             window.CountryInput.ApplyTemplate();
-            storedText = (TextBox)window.CountryInput.Template.FindName("PART_EditableTextBox", window.CountryInput);
+            countryEditor = (TextBox)window.CountryInput.Template.FindName("PART_EditableTextBox", window.CountryInput);
         }
-        storedText.Text = "united";
+        countryEditor.Text = "united";
         window.CountryInput.IsDropDownOpen = true;
         window.UpdateLayout();
         await Dispatcher.Yield(DispatcherPriority.Background);
@@ -108,11 +108,11 @@ public partial class MainWindow
         ((ComboBoxItem)window.CountryInput.ItemContainerGenerator.ContainerFromItem(unitedKingdom)).IsSelected = true;
         // The editor is cleared right after a pick while the dropdown is open, modelling a fast
         // clear that must not bring back the picked or the saved country.
-        storedText.Text = "";
+        countryEditor.Text = "";
         window.CountryInput.IsDropDownOpen = false;
         await Dispatcher.Yield(DispatcherPriority.Background);
         if (window.CountryInput.SelectedItem != null || window.CountryInput.Text.Length != 0 ||
-            storedText.Text.Length != 0 || window.ReadCountryCode().Length != 0 ||
+            countryEditor.Text.Length != 0 || window.ReadCountryCode().Length != 0 ||
             !window._dirty || store.Load().Profiles.Single().CountryCode != "DE")
             throw new InvalidOperationException("Быстрая очистка после выбора восстановила старую страну или записала черновик.");
         // Reloading the current profile discards the cleared draft before the map checks.
@@ -197,7 +197,7 @@ public partial class MainWindow
         window.UsernameInput.Text = "UserID";
         if (!(window.PasswordInput.Password.Length == 0 && !window.PasswordInput.IsEnabled &&
               !window.RememberPasswordInput.IsEnabled && window.RememberPasswordInput.IsChecked != true &&
-              window.HasCredentials()))
+              window.AreCredentialsValid()))
             throw new InvalidOperationException("SOCKS4 не убрал несовместимый пароль или не принимает UserID.");
         if (!window.TryReadSettings(out settings) || !window.SaveProfile(settings) ||
             store.Load().Profiles.Single().Protocol != ProxyProtocol.Socks4 ||
@@ -209,10 +209,10 @@ public partial class MainWindow
         // and is rejected.
         window.UsernameInput.Clear();
         window.PasswordInput.Clear();
-        if (!window.HasCredentials())
+        if (!window.AreCredentialsValid())
             throw new InvalidOperationException("Анонимный HTTP ошибочно требует пароль.");
         window.UsernameInput.Text = "incomplete";
-        if (window.HasCredentials())
+        if (window.AreCredentialsValid())
             throw new InvalidOperationException("Неполная пара реквизитов принята.");
         window.UsernameInput.Clear();
         if (!window.TryReadSettings(out settings) || !window.SaveProfile(settings))
@@ -261,10 +261,10 @@ public partial class MainWindow
         window.ProxiesNav.IsChecked = true;
         window.UpdateLayout();
         window.CountryInput.ApplyTemplate();
-        storedText = (TextBox)window.CountryInput.Template.FindName("PART_EditableTextBox", window.CountryInput);
+        countryEditor = (TextBox)window.CountryInput.Template.FindName("PART_EditableTextBox", window.CountryInput);
         // The GB pick here is left unsaved while the dropdown stays open, so that a profile switch
         // can interrupt it.
-        storedText.Text = "united";
+        countryEditor.Text = "united";
         window.CountryInput.IsDropDownOpen = true;
         window.UpdateLayout();
         await Dispatcher.Yield(DispatcherPriority.Background);

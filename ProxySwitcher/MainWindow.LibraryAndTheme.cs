@@ -117,11 +117,11 @@ public partial class MainWindow
         var count = domainCount + applicationCount;
         // Both lists must normalize for the combined count to mean anything. If either fails, the
         // card falls back to "check the rules" even when the other list is complete.
-        var proofloaded = domains is not null && applications is not null;
-        ChatGptCodexLibraryStatus.Text = !proofloaded ? "Проверьте правила" : count == total ? "Добавлено" : count == 0 ? "Не добавлено" : $"Частично · {count}/{total}";
+        var listsParsed = domains is not null && applications is not null;
+        ChatGptCodexLibraryStatus.Text = !listsParsed ? "Проверьте правила" : count == total ? "Добавлено" : count == 0 ? "Не добавлено" : $"Частично · {count}/{total}";
         ChatGptCodexLibraryStatus.ToolTip = $"Домены: {domainCount}/{DomainRules.ChatGptCodex.Count}; имена EXE: {applicationCount}/{ServicePresets.ChatGptCodexApplications.Count}. Полный путь выбирает только конкретную копию и не заменяет правило по имени.";
         ChatGptCodexLibraryButton.Content = count == total ? "Добавлено в набор" : count == 0 ? "Добавить" : "Дополнить";
-        ChatGptCodexLibraryButton.IsEnabled = editable && proofloaded && count < total;
+        ChatGptCodexLibraryButton.IsEnabled = editable && listsParsed && count < total;
     }
 
     private bool AddChatGptCodexPreset()
@@ -215,7 +215,7 @@ public partial class MainWindow
             IReadOnlyList<string> preset = button.Tag?.ToString() switch { "Instagram" => DomainRules.Instagram, "Claude" => DomainRules.Claude, "YouTube" => DomainRules.YouTube, _ => Array.Empty<string>() };
             // Each branch returns before the refresh when nothing was added or input was rejected,
             // so the status text set by the add method is not overwritten.
-            if (!AddPreset(preset)) return;
+            if (!AddDomainPreset(preset)) return;
         }
         RefreshLibrary();
         StatusText.Text = "Изменён черновик набора. Нажмите «Сохранить набор», затем подключитесь вручную. IPv6 вне приложения.";

@@ -25,18 +25,18 @@ public partial class MainWindow : Window
         if (window.MainTabs.SelectedItem != window.LibraryPage ||
             !ReadVisibleText(window.LibraryRuleProfileInput).Contains(window._rule.Name, StringComparison.Ordinal))
             throw new InvalidOperationException("Навигация библиотеки или отображение имени набора не работают.");
-        // 1-2. ручное редактирование и карточки сохраняют черновик без записи в store
+        // Ручное редактирование и карточки сохраняют черновик без записи в store
         window.DomainsInput.Text = "https://keep.example/custom\nchatgpt.com";
         window.ApplicationsInput.Text = "KeepTool.exe";
         window.UpdateTelegramDraft(false, window._telegramPath);
-        var selected = window._rule.Id;
+        var selectedId = window._rule.Id;
         // The raw bytes of profiles.json are saved before any card is clicked. After the clicks
         // the file must still be byte-identical, which proves that cards only change the draft and
         // never write to the store.
         var storeBefore = File.ReadAllBytes(Path.Combine(store.DirectoryPath, "profiles.json"));
         // The other sets' domains are joined into one string per id. After the explicit save, each
         // string must still match exactly, so saving the selected set cannot change any other set.
-        var alternates = store.Load().RuleProfiles.Where(x => x.Id != selected).ToDictionary(x => x.Id, x => string.Join("\n", x.Settings.Domains));
+        var alternates = store.Load().RuleProfiles.Where(x => x.Id != selectedId).ToDictionary(x => x.Id, x => string.Join("\n", x.Settings.Domains));
         if (!window.ChatGptCodexLibraryStatus.Text.StartsWith("Частично", StringComparison.Ordinal))
             throw new InvalidOperationException("Библиотека не показала частично заполненный пресет.");
         foreach (var button in new[] { window.InstagramLibraryButton, window.TelegramLibraryButton,
@@ -44,14 +44,14 @@ public partial class MainWindow : Window
             button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         // The text after all five clicks is the reference. Clicking ChatGPT + Codex a second time
         // must leave it unchanged, so a preset already in the draft adds no duplicate domains.
-        var duplicates = window.DomainsInput.Text;
+        var domainsAfterClicks = window.DomainsInput.Text;
         window.ChatGptCodexLibraryButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-        if (window.DomainsInput.Text != duplicates || !window._rulesDirty ||
+        if (window.DomainsInput.Text != domainsAfterClicks || !window._rulesDirty ||
             !window.LibraryDraftText.Text.StartsWith("Черновик", StringComparison.Ordinal) ||
             !storeBefore.SequenceEqual(File.ReadAllBytes(Path.Combine(store.DirectoryPath, "profiles.json"))) ||
             !window._telegramEnabled)
             throw new InvalidOperationException("Карточки не сохранили черновик, изменили store автоматически или повторно добавили домены.");
-        // 3. поиск регистронезависимо ищет видимый сервис, категорию и заголовок
+        // Поиск регистронезависимо ищет видимый сервис, категорию и заголовок
         window.LibrarySearchInput.Text = "cLaUdE";
         if (window.ClaudeLibraryCard.Visibility != Visibility.Visible ||
             window.InstagramLibraryCard.Visibility != Visibility.Collapsed ||
@@ -84,7 +84,7 @@ public partial class MainWindow : Window
             window.LibraryEmptyText.Visibility != Visibility.Collapsed)
             throw new InvalidOperationException("Поиск по видимому заголовку «Сервисы» не оставил только все четыре сервисные карточки.");
         window.LibrarySearchInput.Clear();
-        // 4. во время действия карточки и библиотечный селектор набора залочены, текст не меняется
+        // Во время действия карточки и библиотечный селектор набора залочены, текст не меняется
         window._busy = true;
         window.RefreshControls();
         var locked = window.DomainsInput.Text;
@@ -98,7 +98,7 @@ public partial class MainWindow : Window
         // would run while the library is still locked.
         window._busy = false;
         window.RefreshControls();
-        // 5. явное сохранение записывает редактор; всё, что не сохранено, остаётся только черновиком
+        // Явное сохранение записывает редактор; всё, что не сохранено, остаётся только черновиком
         window.LibrarySaveButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         var saved = store.Load();
         // The saved domains are compared as a set, so their order does not matter. The manual URL
@@ -111,8 +111,8 @@ public partial class MainWindow : Window
         var expectedApps = ServicePresets.ChatGptCodexApplications.Append("KeepTool.exe")
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         if (window._rulesDirty || !window.LibraryDraftText.Text.StartsWith("Сохранённый", StringComparison.Ordinal) ||
-            !expected.SetEquals(saved.RuleProfiles.Single(x => x.Id == selected).Settings.Domains) ||
-            !expectedApps.SetEquals(saved.RuleProfiles.Single(x => x.Id == selected).Settings.ProxyApplications) ||
+            !expected.SetEquals(saved.RuleProfiles.Single(x => x.Id == selectedId).Settings.Domains) ||
+            !expectedApps.SetEquals(saved.RuleProfiles.Single(x => x.Id == selectedId).Settings.ProxyApplications) ||
             alternates.Any(x => string.Join("\n", saved.RuleProfiles.Single(y => y.Id == x.Key).Settings.Domains) != x.Value))
             throw new InvalidOperationException("Сохранение карточек потеряло домены или изменило другой набор.");
         // The name mixes a slash and non-Latin characters to check that such names survive saving
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             Name = "Для библиотеки / 日本語",
             Settings = new AppSettings { TelegramEnabled = false, Domains = ["alternate.example"] }
         });
-        window.RefreshRuleList(store.Load(), selected);
+        window.RefreshRuleList(store.Load(), selectedId);
         window.LibraryRuleProfileInput.SelectedItem = window._allRules.Single(x => x.Id == alternate.Id);
         if (window._rule?.Id != alternate.Id ||
             ((RuleProfile)window.RuleProfileInput.SelectedItem).Id != alternate.Id ||
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
         // The confirmation returns Cancel, which ConfirmLeaveRules treats as a refused switch. The
         // picker must go back to the alternate set and the unsaved draft text must stay.
         window._isolatedRulesConfirmation = () => MessageBoxResult.Cancel;
-        window.LibraryRuleProfileInput.SelectedItem = window._allRules.Single(x => x.Id == selected);
+        window.LibraryRuleProfileInput.SelectedItem = window._allRules.Single(x => x.Id == selectedId);
         if (window._rule?.Id != alternate.Id || ((RuleProfile)window.LibraryRuleProfileInput.SelectedItem).Id != alternate.Id ||
             window.DomainsInput.Text != "unsaved-library.example")
             throw new InvalidOperationException("Отмена выбора набора через библиотеку потеряла черновик или селектор.");
@@ -252,23 +252,23 @@ public partial class MainWindow : Window
     }
     private static async Task<object> RunThemeFeatureChecksAsync(string directory)
     {
-        var store = new UiPreferencesStore(directory);
-        var window = new MainWindow(false, () => Task.CompletedTask) { _preferences = store };
+        var preferences = new UiPreferencesStore(directory);
+        var window = new MainWindow(false, () => Task.CompletedTask) { _preferences = preferences };
         window.Show();
         window.LibraryNav.IsChecked = true;
         window.DarkThemeInput.IsChecked = true;
         window.UpdateLayout();
         // The theme changes the application-wide resources, so the palette is read from
         // Application.Current rather than from the window.
-        var w = ((SolidColorBrush)Application.Current.Resources["WindowBrush"]).Color;
-        var claudeCard = (SolidColorBrush)window.ClaudeLibraryCard.Background!;
-        if (!store.LoadDarkTheme() || w != (Color)ColorConverter.ConvertFromString("#11171F") ||
+        var windowColor = ((SolidColorBrush)Application.Current.Resources["WindowBrush"]).Color;
+        var claudeCardBrush = (SolidColorBrush)window.ClaudeLibraryCard.Background!;
+        if (!preferences.LoadDarkTheme() || windowColor != (Color)ColorConverter.ConvertFromString("#11171F") ||
             ((SolidColorBrush)window.ClaudeLibraryStatus.Foreground!).Color != (Color)ColorConverter.ConvertFromString("#9DAFC0") ||
-            claudeCard.Color != (Color)ColorConverter.ConvertFromString("#1B2430"))
+            claudeCardBrush.Color != (Color)ColorConverter.ConvertFromString("#1B2430"))
             throw new InvalidOperationException("Кнопка темы не применила тёмную палитру или не сохранила выбор.");
         // A second window over the same preferences store shows whether the dark choice was
         // persisted, not just applied in memory.
-        var restored = new MainWindow(false, () => Task.CompletedTask) { _preferences = store };
+        var restored = new MainWindow(false, () => Task.CompletedTask) { _preferences = preferences };
         restored.InitializeTheme();
         if (restored.DarkThemeInput.IsChecked != true ||
             ((SolidColorBrush)Application.Current.Resources["InkBrush"]).Color != (Color)ColorConverter.ConvertFromString("#EDF3F8"))
@@ -276,7 +276,7 @@ public partial class MainWindow : Window
         // Turning the toggle off in the second window must both save the light choice and bring
         // back the light window colour.
         restored.DarkThemeInput.IsChecked = false;
-        if (store.LoadDarkTheme() ||
+        if (preferences.LoadDarkTheme() ||
             ((SolidColorBrush)Application.Current.Resources["WindowBrush"]).Color != (Color)ColorConverter.ConvertFromString("#F3F6FA"))
             throw new InvalidOperationException("Светлая тема не вернулась после выключения переключателя.");
         // Both windows are closed and waited for, so no open window remains after this check.

@@ -88,8 +88,8 @@ public partial class MainWindow : Window
     /// </summary>
     private static async Task<object> RunChatGptCodexProcessChecksAsync(string directory)
     {
-        var temp = Path.Combine(directory, $"chatgpt-codex-process-profiles-{Guid.NewGuid():N}");
-        var store = new ProfileStore(temp);
+        var profilesDirectory = Path.Combine(directory, $"chatgpt-codex-process-profiles-{Guid.NewGuid():N}");
+        var store = new ProfileStore(profilesDirectory);
         var seed = store.Load();
         var first = seed.Profiles.Single();
         var rules = seed.RuleProfiles.Single();
@@ -152,14 +152,14 @@ public partial class MainWindow : Window
             || !saved.SequenceEqual(File.ReadAllBytes(profilesFile)))
             throw new InvalidOperationException("Повторное нажатие карточки создало дубликаты или сохранило набор.");
         window.LibrarySaveButton.RaiseEvent(new(ButtonBase.ClickEvent));
-        var reloadedWindowStore = store.Load();
-        var saved27 = reloadedWindowStore.RuleProfiles.Single(x => x.Id == rules.Id);
-        if (window._rulesDirty || !expectedBeforeSave.SetEquals(saved27.Settings.ProxyApplications ?? [])
+        var reloaded = store.Load();
+        var savedRules = reloaded.RuleProfiles.Single(x => x.Id == rules.Id);
+        if (window._rulesDirty || !expectedBeforeSave.SetEquals(savedRules.Settings.ProxyApplications ?? [])
             || !settings.Domains!.ToHashSet(StringComparer.Ordinal)
-                .SetEquals(saved27.Settings.Domains ?? [])
-            || reloadedWindowStore.Profiles.Single().RulesProfileId != rules.Id
-            || reloadedWindowStore.RuleProfiles.Single(x => x.Id == other.Id).Settings.ProxyApplications?.Single() != "OtherTool.exe"
-            || reloadedWindowStore.RuleProfiles.Single(x => x.Id == other.Id).Settings.Domains?.Single() != "other.example")
+                .SetEquals(savedRules.Settings.Domains ?? [])
+            || reloaded.Profiles.Single().RulesProfileId != rules.Id
+            || reloaded.RuleProfiles.Single(x => x.Id == other.Id).Settings.ProxyApplications?.Single() != "OtherTool.exe"
+            || reloaded.RuleProfiles.Single(x => x.Id == other.Id).Settings.Domains?.Single() != "other.example")
             throw new InvalidOperationException("Явное сохранение пресета потеряло данные или изменило другой набор.");
         // Reloading from the saved store must rebuild the card state from the saved data alone,
         // with no help from the in-memory draft.
@@ -320,7 +320,7 @@ public partial class MainWindow : Window
         ShowFromTray();
         Close();
     }
-    private void OnExitFromTray(object sender, RoutedEventArgs e) => RequestExitFromTray();
+    private void OnExitApplication(object sender, RoutedEventArgs e) => RequestExitFromTray();
     private void OnAlwaysTrayChanged(object sender, RoutedEventArgs e)
     {
         // _loadingTheme marks changes made by code, so reverting or syncing the checkbox does not

@@ -21,7 +21,7 @@ public partial class MainWindow : Window
     /// </summary>
     private static async Task<object> RunProcessLibraryChecksAsync(string directory)
     {
-        var expectedServiceGroups = new Dictionary<string, string[]>(StringComparer.Ordinal)
+        var expectedPresetExecutables = new Dictionary<string, string[]>(StringComparer.Ordinal)
         {
             ["Chrome"] = ["chrome.exe"],
             ["Firefox"] = ["firefox.exe"],
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
         // executable list matches this map in order, so a reordered or renamed EXE fails here
         // instead of in the card checks below. The table holds further presets the library does not
         // show (BleachRebirthOfSouls), which are not counted.
-        if (ServicePresets.ProcessApplications.Count(x => expectedServiceGroups.ContainsKey(x.Id)) != 10 || expectedServiceGroups.Any(x => !x.Value.SequenceEqual(
+        if (ServicePresets.ProcessApplications.Count(x => expectedPresetExecutables.ContainsKey(x.Id)) != 10 || expectedPresetExecutables.Any(x => !x.Value.SequenceEqual(
                 ServicePresets.ProcessApplications.Single(y => y.Id == x.Key).Executables)))
         {
             throw new InvalidOperationException("Состав десяти процессных пресетов не соответствует явным именам EXE.");
@@ -189,7 +189,7 @@ public partial class MainWindow : Window
         // Expected set is the 14 preset names plus the two seeded user entries; the comparison
         // ignores case, matching how the rules treat names.
         var expected = new HashSet<string>(
-            expectedServiceGroups.Values.SelectMany(x => x)
+            expectedPresetExecutables.Values.SelectMany(x => x)
                 .Concat(["KeepTool.exe", @"C:\OneCopy\chrome.exe"]),
             StringComparer.OrdinalIgnoreCase);
         if (!window._rulesDirty || window.ApplicationsInput.Text != mixedStart ||
@@ -202,20 +202,20 @@ public partial class MainWindow : Window
         // state and the profile-to-rules binding must all come back unchanged, and a reload must
         // still show every card as added.
         window.LibrarySaveButton.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-        var savedPresetCollection = store.Load();
+        var savedCollection = store.Load();
         if (window._rulesDirty ||
-            !expected.SetEquals(savedPresetCollection.RuleProfiles.Single(x => x.Id == selected.Id)
+            !expected.SetEquals(savedCollection.RuleProfiles.Single(x => x.Id == selected.Id)
                 .Settings.ProxyApplications) ||
-            savedPresetCollection.RuleProfiles.Single(x => x.Id == selected.Id).Settings.Domains.Single() !=
+            savedCollection.RuleProfiles.Single(x => x.Id == selected.Id).Settings.Domains.Single() !=
                 "keep.example" ||
-            savedPresetCollection.RuleProfiles.Single(x => x.Id == selected.Id).Settings.TelegramEnabled ||
-            savedPresetCollection.RuleProfiles.Single(x => x.Id == selected.Id).Settings.TelegramPath !=
+            savedCollection.RuleProfiles.Single(x => x.Id == selected.Id).Settings.TelegramEnabled ||
+            savedCollection.RuleProfiles.Single(x => x.Id == selected.Id).Settings.TelegramPath !=
                 @"C:\Saved-Telegram\Telegram.exe" ||
-            savedPresetCollection.RuleProfiles.Single(x => x.Id == other.Id).Settings.ProxyApplications.Single() !=
+            savedCollection.RuleProfiles.Single(x => x.Id == other.Id).Settings.ProxyApplications.Single() !=
                 "OtherTool.exe" ||
-            savedPresetCollection.RuleProfiles.Single(x => x.Id == other.Id).Settings.Domains.Single() !=
+            savedCollection.RuleProfiles.Single(x => x.Id == other.Id).Settings.Domains.Single() !=
                 "other.example" ||
-            savedPresetCollection.Profiles.Single().RulesProfileId != selected.Id ||
+            savedCollection.Profiles.Single().RulesProfileId != selected.Id ||
             !window.LoadProfiles() || window._processLibraryCards.Values.Any(x => x.Status.Text != "Добавлено"))
         {
             throw new InvalidOperationException("Явное сохранение/перезагрузка потеряли правила или изменили другой набор/привязку.");
@@ -227,13 +227,13 @@ public partial class MainWindow : Window
             window.ApplicationsInput.Text = "Custom.exe\n" +
                 string.Join("\n", card.Preset.Executables.Select(x => x.ToUpperInvariant())) +
                 "\nC:\\Pinned\\" + card.Preset.Executables[0];
-            var unchangedPreset = window.ApplicationsInput.Text;
+            var applicationsBefore = window.ApplicationsInput.Text;
             if (card.Status.Text != "Добавлено")
             {
                 throw new InvalidOperationException("Регистр имени повлиял на полноту карточки.");
             }
             card.Button.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
-            if (window.ApplicationsInput.Text != unchangedPreset || window.DomainsInput.Text != startingDomains)
+            if (window.ApplicationsInput.Text != applicationsBefore || window.DomainsInput.Text != startingDomains)
             {
                 throw new InvalidOperationException("Регистр или полный путь создали дубликат глобального имени.");
             }

@@ -16,7 +16,7 @@ public partial class MainWindow : Window
     {
         // The store is swapped in before LoadProfiles so the window reads and writes only the
         // isolated store, not the user's settings.
-        var window = new MainWindow(false, () => Task.CompletedTask, null!) { _profiles = store };
+        var window = new MainWindow(false, () => Task.CompletedTask, null) { _profiles = store };
         if (!window.LoadProfiles(null, null))
             throw new InvalidOperationException("Изолированные наборы не загружены.");
         window.Show();

@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             _homeUpdateNotice.Visibility = homeAvailable ? Visibility.Visible : Visibility.Collapsed;
             _homeUpdateText.Text = homeAvailable ? "Доступно обновление " + observation.AvailableVersion!.ToString(3) : "";
         }
-        bool canCheck = !_closing && !_disposed && !_updateAction && !busy;
+        bool canCheck = !_closing && !_disposed && !_installingUpdate && !busy;
         _checkUpdateButton.IsEnabled = canCheck && observation.Status != UpdateStatus.NotConfigured;
         _installUpdateButton.IsEnabled = canCheck
             && observation.AvailableVersion is not null
@@ -205,7 +205,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private bool HasCredentials()
+    private bool AreCredentialsValid()
     {
         if (ReadProtocol() == ProxyProtocol.Socks4)
             return PasswordInput.Password.Length == 0;
@@ -221,7 +221,7 @@ public partial class MainWindow : Window
 
     private async void OnCheck(object sender, RoutedEventArgs e)
     {
-        if (_busy || _stopping || _closing || _session?.IsRunning == true || !TryReadSettings(out var settings) || !HasCredentials())
+        if (_busy || _stopping || _closing || _session?.IsRunning == true || !TryReadSettings(out var settings) || !AreCredentialsValid())
             return;
         RegisterCredentialValues();
         Diagnostics?.Write("ui.check", "Пользователь запустил проверку подключения.");
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         Diagnostics?.Write("ui.connect", "Пользователь нажал «Подключить».");
         if (!SaveProfile(settings))
             return;
-        if (!HasCredentials())
+        if (!AreCredentialsValid())
             return;
         settings = _profile!.Settings;
         settings.ProxyAllPc = _proxyAllPc;
@@ -402,7 +402,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private bool AddPreset(IEnumerable<string> preset)
+    private bool AddDomainPreset(IEnumerable<string> preset)
     {
         if (!CanEditProfile())
             return false;

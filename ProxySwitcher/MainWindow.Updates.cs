@@ -66,7 +66,7 @@ public partial class MainWindow {
             // Renders the editor into a 96-DPI bitmap at its rounded-up actual size and writes it
             // as a PNG named after the theme. UpdateLayout runs first so the new theme's sizes are
             // in effect before rendering.
-            static void RenderTheme(TelegramRuleEditor editor, bool dark, string path) {
+            static void RenderTheme(TelegramRuleEditor editor, bool dark, string directory) {
                 ApplyTheme(dark);
                 editor.UpdateLayout();
                 var bitmap = new RenderTargetBitmap(
@@ -78,7 +78,7 @@ public partial class MainWindow {
                 bitmap.Render(editor);
                 var encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(bitmap));
-                using var stream = File.Create(Path.Combine(path, "telegram-editor-" + (dark ? "dark" : "light") + ".png"));
+                using var stream = File.Create(Path.Combine(directory, "telegram-editor-" + (dark ? "dark" : "light") + ".png"));
                 encoder.Save(stream);
             }
             foreach (var dark in new[] { false, true }) {

@@ -73,7 +73,7 @@ public partial class MainWindow : Window
     private Border? _homeUpdateNotice;
     private Button? _checkUpdateButton;
     private Button? _installUpdateButton;
-    private bool _updateAction;
+    private bool _installingUpdate;
     private string? _updateNotice;
     private UpdateStatus? _lastLoggedUpdateStatus;
     private VerifiedUpdatePackage? _installingPackage;
@@ -196,12 +196,12 @@ public partial class MainWindow : Window
             throw new InvalidOperationException("All-PC: новый пользователь получил глобальный режим вместо выборочного.");
         // The serialized store is the baseline; toggling the mode must persist only to preferences
         // and leave profiles and rules byte-for-byte identical.
-        string rulesBefore = JsonSerializer.Serialize(store.Load());
+        string storeBefore = JsonSerializer.Serialize(store.Load());
         window.ProxyAllPcInput.IsChecked = true;
         // Checking the box has to save the preference but start no connection; connects stays 0
         // until OnConnect is called explicitly.
         if (!window._proxyAllPc || !preferences.LoadProxyAllPc() || connects != 0 ||
-            JsonSerializer.Serialize(store.Load()) != rulesBefore)
+            JsonSerializer.Serialize(store.Load()) != storeBefore)
             throw new InvalidOperationException("All-PC: кнопка изменила правила/профили либо запустила подключение.");
         // Four renders cover light/dark crossed with normal and minimum window sizes (800x550), so
         // the routing card is captured in each layout.
@@ -297,15 +297,15 @@ public partial class MainWindow : Window
         {
             var section = new StackPanel { Margin = new Thickness(0, 12, 0, 0) };
             section.Children.Add(new TextBlock { Text = category, FontSize = 17, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0,0,0,14) });
-            var grid = new WrapPanel();
-            section.Children.Add(grid);
+            var cardsPanel = new WrapPanel();
+            section.Children.Add(cardsPanel);
             var cards = new List<Border>();
             if (category == "Мессенджеры")
             {
                 // The Telegram card is declared elsewhere in the window; it is detached from its
                 // current parent first because a WPF element can have only one logical parent.
                 if (TelegramLibraryCard.Parent is Panel oldPanel) oldPanel.Children.Remove(TelegramLibraryCard);
-                grid.Children.Add(TelegramLibraryCard);
+                cardsPanel.Children.Add(TelegramLibraryCard);
                 cards.Add(TelegramLibraryCard);
             }
             foreach (string id in ids)
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
                 var preset = ServicePresets.ProcessApplications.Single(x => x.Id == id);
                 // Each id needs a case here as well; an id that is in the groups but not in this
                 // switch throws rather than showing an unstyled card.
-                var (mark, color, search, state) = id switch
+                var (mark, color, search, description) = id switch
                 {
                     "Chrome" => ("Ch", "#3374C4", "chrome хром google гугл", "Весь IPv4 браузера chrome.exe, включая все открытые сайты."),
                     "Firefox" => ("Fx", "#BC6948", "firefox фаерфокс файрфокс mozilla мозилла", "Весь IPv4 браузера firefox.exe, включая все открытые сайты."),
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
                 content.Children.Add(new TextBlock { Text = preset.Name, FontSize = 18, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, MinHeight = 44 });
                 var badge = new TextBlock { Text = category, Style = (Style)FindResource("HelpText"), Margin = new Thickness(0,2,0,8) };
                 content.Children.Add(badge);
-                content.Children.Add(new TextBlock { Text = state, Style = (Style)FindResource("HelpText"), MinHeight = 100 });
+                content.Children.Add(new TextBlock { Text = description, Style = (Style)FindResource("HelpText"), MinHeight = 100 });
                 var button = new Button { Tag = id, Content = "Добавить", HorizontalAlignment = HorizontalAlignment.Stretch, Margin = new Thickness(0,12,0,0) };
                 AutomationProperties.SetName(button, "Добавить " + preset.Name + " в набор правил");
                 button.Click += OnAddLibraryService;
@@ -356,7 +356,7 @@ public partial class MainWindow : Window
                 // category and the executable names, so any of these matches the card.
                 _processLibraryCards.Add(id, new ProcessLibraryCard(preset, card, status, button, preset.Name + " " + search + " " + category + " " + string.Join(" ", preset.Executables)));
                 cards.Add(card);
-                grid.Children.Add(card);
+                cardsPanel.Children.Add(card);
             }
             _processLibraryGroups.Add((category, section, cards));
             LibraryCardsPanel.Children.Add(section);
